@@ -1,0 +1,6 @@
+namespace RalreVel.Core.DatabaseAccessor.Entity;
+
+public interface IGet
+{
+    string GetSelectFrom();
+}

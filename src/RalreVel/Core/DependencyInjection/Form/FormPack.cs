@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using RalreVel.Core.Application.Builders;
+using RalreVel.Core.Application.Packs;
+using RalreVel.Core.DependencyInjection.Request;
+using RalreVel.Core.Extensions;
+
+namespace RalreVel.Core.DependencyInjection.Form
+{
+    [PackLevel(40)]
+    public class FormPack : RalreVelPack
+    {
+
+        public override PackLevel Level => PackLevel.Business;
+
+        public override int Order => 2;
+
+
+        public override IServiceCollection AddServices(IServiceCollection services, RalreVelBuilder builder)
+        {
+            Type baseType = typeof(IForm);
+            var serviceForm = RalreVelBuilder.GetAssemblies()
+                .SelectMany(a => a.DefinedTypes)
+                .Select(type => type.AsType())
+                .Where(type => type != baseType && type.BaseType?.Name!= "AbstractPage" && type.HasImplementedRawGeneric(baseType))
+                .Where(x => x.IsClass).ToList();
+            foreach (var serviceClasses1 in serviceForm)
+            {
+                services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
+            }
+
+            baseType = typeof(IForm);
+            var serviceClasses = RalreVelBuilder.GetAssemblies()
+                .SelectMany(a => a.DefinedTypes)
+                .Select(type => type.AsType())
+                .Where(type => type != baseType && type.BaseType?.Name == "AbstractPage" && type.HasImplementedRawGeneric(baseType))
+                .Where(x => x.IsClass).ToList();
+            foreach (var serviceClasses1 in serviceClasses)
+            {
+                // Pages are keyed under their base type rather than their own type, so callers
+                // resolve AbstractPage with the page's class name. Transient gives a new instance
+                // on each resolve.
+                services.TryAddKeyedTransient(serviceClasses1.BaseType, serviceClasses1.Name, serviceClasses1);
+            }
+
+            baseType = typeof(IUserControl);
+            serviceClasses = RalreVelBuilder.GetAssemblies()
+                .SelectMany(a => a.DefinedTypes)
+                .Select(type => type.AsType())
+                .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
+                .Where(x => x.IsClass).ToList();
+            foreach (var serviceClasses1 in serviceClasses)
+            {
+                // Uses the same name keys as forms, but a user control and a form with the same
+                // name can coexist because their service types differ.
+                services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
+            }
+
+            // Scoped, so the static fields are refilled every time a scope resolves it.
+            services.TryAddScoped<ApplicationServiceContext>();
+            return services;
+        }
+
+    }
+
+
+
+}

@@ -1,0 +1,7 @@
+namespace RalreVel.Core.Policy
+{
+	public class AuthorizePolicy
+	{
+        public const string PERMISSION = "PERMISSION";
+    }
+}
