@@ -23,4 +23,16 @@ public static class Extensions
     {
         stream.Write(byts, 0, byts.Length);
     }
+
+    /// <summary>
+    /// SQL 欄位名稱轉屬性名稱：取最後一個 '.' 之後，底線命名轉為大駝峰（a.USER_NAME -> UserName）
+    /// </summary>
+    public static string StringToProerty(this string column)
+    {
+        var name = column.Substring(column.LastIndexOf('.') + 1);
+        if (!name.Contains('_'))
+            return name;
+        return string.Concat(name.Split('_', StringSplitOptions.RemoveEmptyEntries)
+            .Select(x => char.ToUpperInvariant(x[0]) + x.Substring(1).ToLowerInvariant()));
+    }
 }

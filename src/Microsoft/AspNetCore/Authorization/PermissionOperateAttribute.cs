@@ -17,7 +17,7 @@ namespace Microsoft.AspNetCore.Authorization
             this.Name = name;
             this.Operate = operate;
         }
-        public PermissionOperateAttribute(string name, RalreVel.Core.Permission.Operate operate)
+        public PermissionOperateAttribute(string name, Operate operate)
         {
             this.Name = name;
             this.Operate = operate.ToString();

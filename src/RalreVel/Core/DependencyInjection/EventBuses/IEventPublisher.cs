@@ -1,0 +1,9 @@
+namespace RalreVel.Core.DependencyInjection.EventBuses
+{
+    /// <summary>
+    /// 事件发布者标记，EventBusesPack 以第一个接口注册实现类
+    /// </summary>
+    public interface IEventPublisher
+    {
+    }
+}

@@ -1,0 +1,207 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using RalreVel.Core.DatabaseAccessor;
+using RalreVel.Core.DatabaseAccessor.Entity;
+using RalreVel.Core.DependencyInjection.EFCore;
+using RalreVel.Core.DependencyInjection.EventBuses;
+using RalreVel.Core.DependencyInjection.Form;
+using RalreVel.Core.DependencyInjection.Task;
+using RalreVel.Core.Policy;
+using RalreVel.Core.Service;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RalreVel.Tests;
+
+/// <summary>
+/// The app around the library: its classes, found by the packs, and its start.
+/// </summary>
+public static class TestApp
+{
+    private static bool databasesCreated;
+
+    public static IServiceProvider Start(Action<IServiceCollection> configure = null)
+    {
+        var services = new ServiceCollection();
+        services.Initialize();
+        configure?.Invoke(services);
+        var provider = services.Build();
+        if (!databasesCreated)
+        {
+            using var scope = provider.CreateScope();
+            foreach (var context in new DbContext[] { scope.ServiceProvider.GetRequiredService<MasterDbContext>(), scope.ServiceProvider.GetRequiredService<SecondaryDbContext>() })
+            {
+                context.Database.EnsureDeleted();
+                context.Database.EnsureCreated();
+            }
+            databasesCreated = true;
+        }
+        return provider;
+    }
+
+    public static async Task<WebApplication> StartHost(Action<IServiceCollection> configure = null)
+    {
+        Start();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Logging.ClearProviders();
+        builder.Services.AddControllers().AddApplicationPart(typeof(TestApp).Assembly);
+        builder.Services.Initialize();
+        configure?.Invoke(builder.Services);
+        var app = builder.Build();
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapControllers();
+        await app.StartAsync();
+        return app;
+    }
+}
+
+[Table("note")]
+public class Note : EntityBase<int>
+{
+    public int NoteId { get; set; }
+    public string Title { get; set; }
+    public string Body { get; set; }
+    public string CreatedBy { get; set; }
+    public DateTime? CreatedDatetime { get; set; }
+    public string UpdatedBy { get; set; }
+    public DateTime? UpdatedDatetime { get; set; }
+
+    public override string GetSelectFrom()
+    {
+        return "SELECT n.* FROM note n";
+    }
+}
+
+[Table("tag")]
+public class Tag : EntityBase<int>
+{
+    public int TagId { get; set; }
+    public string Name { get; set; }
+}
+
+[Table("archive")]
+public class Archive : EntityBase<int>, ISecondary
+{
+    public int ArchiveId { get; set; }
+    public string Title { get; set; }
+    public string CreatedBy { get; set; }
+    public DateTime? CreatedDatetime { get; set; }
+    public string UpdatedBy { get; set; }
+    public DateTime? UpdatedDatetime { get; set; }
+}
+
+public class MasterRegistrar : IMasterRegistEntityType<ModelBuilder>
+{
+    public void RegistEntity(ModelBuilder builder)
+    {
+        AddEntityType(builder, typeof(Note).Assembly.GetName().Name);
+        RegistKeys(builder);
+    }
+
+    public void RegistKeys(ModelBuilder builder) => builder.Entity<Note>().HasKey(x => x.NoteId);
+
+    public void AddEntityType(ModelBuilder builder, string assemblyName) => RegistEntityHelper.AddMasterEntityType(builder, assemblyName);
+}
+
+public class SecondaryRegistrar : ISecondaryRegistEntityType<ModelBuilder>
+{
+    public void RegistEntity(ModelBuilder builder)
+    {
+        AddEntityType(builder, typeof(Archive).Assembly.GetName().Name);
+        RegistKeys(builder);
+    }
+
+    public void RegistKeys(ModelBuilder builder) => builder.Entity<Archive>().HasKey(x => x.ArchiveId);
+
+    public void AddEntityType(ModelBuilder builder, string assemblyName) => RegistEntityHelper.AddSecondaryEntityType(builder, assemblyName);
+}
+
+public interface IGreetingService : IService
+{
+    string Greet(string name);
+}
+
+public class GreetingService : IGreetingService
+{
+    public string Greet(string name) => "Hello " + name;
+}
+
+public class CleanupTask : IScheduleTask
+{
+    public void Run(Dictionary<string, string> bodyDict) => bodyDict["cleanup"] = "done";
+}
+
+public class ReportTask : IScheduleTask
+{
+    public void Run(Dictionary<string, string> bodyDict) => bodyDict["report"] = "done";
+}
+
+public interface INoteEvents : IEventSubscriber
+{
+    string Handle(EventData data);
+}
+
+public class NoteMailer : INoteEvents
+{
+    public string Handle(EventData data) => "mail " + data.EventId;
+}
+
+public class NoteIndexer : INoteEvents
+{
+    public string Handle(EventData data) => "index " + data.EventId;
+}
+
+public interface INotePublisher : IEventPublisher
+{
+    EventData Publish(string id);
+}
+
+public class NotePublisher : INotePublisher
+{
+    public EventData Publish(string id) => new EventData { EventId = id };
+}
+
+public class NoteForm : IForm
+{
+    public Guid Instance { get; } = Guid.NewGuid();
+}
+
+public class NoteGrid : IUserControl
+{
+    public Guid Instance { get; } = Guid.NewGuid();
+}
+
+public class AbstractPage : IForm
+{
+    public Guid Instance { get; } = Guid.NewGuid();
+}
+
+public class NotePage : AbstractPage
+{
+}
+
+/// <summary>
+/// The app's own message and security master stores, kept in memory.
+/// </summary>
+public class TestMasters : ILocaleMessageManager, ISecurityMasterManager
+{
+    private readonly Dictionary<string, string> messages = new() { ["LocalePolicy.greeting"] = "Hello {0}" };
+    private readonly Dictionary<string, object> masters = new();
+
+    public void InitLocale() => messages["LocalePolicy.ready"] = "ready";
+    public string ComposeMessage(string groupName, string name) => messages.GetValueOrDefault(groupName + "." + name);
+    public TableName<string>[] GetDataSource(string groupName) => messages.Where(x => x.Key.StartsWith(groupName + "."))
+        .Select(x => new TableName<string> { Value = x.Key[(groupName.Length + 1)..], DisplayName = x.Value }).ToArray();
+    public TableName<T>[] GetComposeMessages<T>(string groupName, T[] values) => values
+        .Select(x => new TableName<T> { Value = x, DisplayName = ComposeMessage(groupName, x.ToString()) }).ToArray();
+    public void InitSecurityMaster() => masters.Clear();
+    public string GetValue(string category, string subcategory, string codeItem) => GetSecurityMaster(category, subcategory, codeItem)?.ToString();
+    public object GetSecurityMaster(string category, string subcategory, string codeItem) => masters.GetValueOrDefault($"{category}/{subcategory}/{codeItem}");
+    public void SetSecurityMaster(string category, string subcategory, string codeItem, string value) => masters[$"{category}/{subcategory}/{codeItem}"] = value;
+}
