@@ -1,7 +1,7 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RalreVel.Core.DatabaseAccessor;
@@ -38,6 +38,9 @@ public static class TestApp
                 context.Database.EnsureDeleted();
                 context.Database.EnsureCreated();
             }
+            var logDirectory = provider.GetRequiredService<IConfiguration>()["Logging:LogFileDirectory"];
+            if (Directory.Exists(logDirectory))
+                Directory.Delete(logDirectory, true);
             databasesCreated = true;
         }
         return provider;
@@ -47,7 +50,6 @@ public static class TestApp
     {
         Start();
         var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Logging.ClearProviders();
         builder.Services.AddControllers().AddApplicationPart(typeof(TestApp).Assembly);
         builder.Services.Initialize();

@@ -56,6 +56,27 @@ public class MasterDbContext : DbContext
     }
 
     /// <summary>
+    /// The async save audits and maps its errors as SaveChanges does.
+    /// </summary>
+    public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            SavingChangesEvent();
+            return await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            if (ex.Message.Contains("data may have been modified or deleted since entities were loaded."))
+            {
+                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage("the_data_has_been_modified"));
+            }
+
+            throw new ValidatedException(ex.InnerException?.Message ?? ex.Message);
+        }
+    }
+
+    /// <summary>
     /// 行為審計
     /// </summary>
     public void SavingChangesEvent()

@@ -6,6 +6,8 @@ using RalreVel.Core.Extensions;
 using RalreVel.Core.Service;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,14 +26,14 @@ public class SecondaryDbContext : DbContext
     public bool SkipAudit { get; set; } = false;
 
 
-    public IEnumerable<IMasterRegistEntityType<ModelBuilder>> _entityManagers;
+    public IEnumerable<ISecondaryRegistEntityType<ModelBuilder>> _entityManagers;
     readonly IServiceProvider? _serviceProvider; 
     private readonly IHttpContextAccessor httpContextAccessor;
     FileLog? fileLog;
 
     public SecondaryDbContext(
         DbContextOptions<SecondaryDbContext> options, 
-        IEnumerable<IMasterRegistEntityType<ModelBuilder>> entityManagers,
+        IEnumerable<ISecondaryRegistEntityType<ModelBuilder>> entityManagers,
         IServiceProvider serviceProvider,
         IHttpContextAccessor httpContextAccessor)
       : base(options)
@@ -39,7 +41,7 @@ public class SecondaryDbContext : DbContext
         _entityManagers = entityManagers;
         _serviceProvider = serviceProvider;
         this.httpContextAccessor = httpContextAccessor;
-
+        fileLog = new FileLog(serviceProvider.GetRequiredService<IConfiguration>());
 
     }
 
@@ -56,6 +58,26 @@ public class SecondaryDbContext : DbContext
             // write.
             SavingChangesEvent();
             return base.SaveChanges(acceptAllChangesOnSuccess);
+        }
+        catch (Exception ex)
+        {
+            if (ex.Message.Contains("data may have been modified or deleted since entities were loaded."))
+            {
+                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage("the_data_has_been_modified"));
+            }
+            throw new ValidatedException(ex.InnerException?.Message ?? ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// The async save audits and maps its errors as SaveChanges does.
+    /// </summary>
+    public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            SavingChangesEvent();
+            return await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
         }
         catch (Exception ex)
         {

@@ -37,6 +37,13 @@ public class EntityFrameworkPack : RalreVelPack
             services.AddSingleton(baseType, type);
         }
 
+        // The secondary registrars are found the same way, for SecondaryDbContext.
+        Type secondaryType = typeof(ISecondaryRegistEntityType<ModelBuilder>);
+        foreach (var type in assemblies.SelectMany(a => a.DefinedTypes).Where(type => type.IsClass && secondaryType.IsAssignableFrom(type)))
+        {
+            services.AddSingleton(secondaryType, type);
+        }
+
         // TryAdd keeps any repository or unit of work registered earlier; an earlier registration
         // wins.
         services.TryAddScoped(typeof(IRepository<>), typeof(Repository<>));
