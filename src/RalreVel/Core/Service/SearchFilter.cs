@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.Text;
 using QuotedList = System.QuotedString;
 
 namespace RalreVel.Core.Service
@@ -145,5 +146,221 @@ namespace RalreVel.Core.Service
         public String BindValue { get; set; }
     }
 
+    public class SearchFilter
+    {
+        public SearchFilter() { }
 
+        public SearchFilter(string column, string opt, string value)
+        {
+            this.Column = column;
+            this.Operator = opt;
+            this.Value = value;
+        }
+
+        /// <summary>
+        /// 要进行比较的列名称
+        /// </summary>
+        public string Column { get; set; }
+
+        /// <summary>
+        /// 类型: int, string, date, decimal
+        /// </summary>
+        public string Type { get; set; }
+
+        /// <summary>
+        /// 操作符
+        /// equal_to: =
+        /// contain: like '%%'
+        /// start_contain: like 'xx%'
+        /// end_contain: like '%xx'
+        /// cn_contain: 支持中文的 like
+        /// cn_start_contain: 支持中文的 like
+        /// cn_end_contain: 支持中文的 like
+        /// multiple: in('','')
+        /// cn_multiple: in (N'',N'')，支持中文
+        /// in_range: in(x,x)
+        /// not_in_range: not in(x,x)
+        /// number_greater_than: >
+        /// number_greater_than_or_equal_to: >=
+        /// number_less_than: <
+        /// number_less_than_or_equal_to: <=
+        /// number_equal_to: =
+        /// between: column between xx and yy
+        /// date_between: between xx and (yy 加 1 天)
+        /// date_greater_than: >
+        /// date_greater_than_or_equal_to: >=
+        /// date_less_than: < (xx 加 1 天)
+        /// date_less_than_or_equal_to: <=
+        /// date_equal_to: = 单天
+        /// </summary>
+        public string Operator { get; set; }
+
+        /// <summary>
+        /// 要比较的值
+        /// </summary>
+        public string? Value { get; set; }
+
+        /// <summary>
+        /// for between 的比较值
+        /// </summary>
+        public string? Value1 { get; set; }
+        
+        /// <summary>
+        /// for in，需要比较的值数组
+        /// </summary>
+        public string?[]? Values { get; set; }
+
+        public static string ComposeWhereClause(SearchFilter[] searchFilters)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (searchFilters == null || searchFilters.Length == 0)
+                return null;
+
+            foreach (SearchFilter f in searchFilters)
+            {
+                if (string.IsNullOrEmpty(f.Value) &&
+                    f.Operator != "date_between" &&
+                    f.Operator != "between" &&
+                    f.Operator != "datetime_between")
+                {
+                    continue;
+                }
+
+                switch (f.Operator)
+                {
+                    case "equal_to":
+                    case "single":
+                        sb.Append(string.Format(" and {0} = '{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "contain":
+                        sb.Append(string.Format(" and {0} like '%{1}%' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "start_contain":
+                        sb.Append(string.Format(" and {0} like '{1}%' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "end_contain":
+                        sb.Append(string.Format(" and {0} like '%{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "cn_contain":
+                        sb.Append(string.Format(" and {0} like N'%{1}%' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "cn_start_contain":
+                        sb.Append(string.Format(" and {0} like N'{1}%' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "cn_end_contain":
+                        sb.Append(string.Format(" and {0} like N'%{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "cn_multiple":
+                    case "cn_in_range":
+                        sb.Append(string.Format(" and {0} in ({1}) ", f.Column, QuoteStringCNInRange(f.Values)));
+                        break;
+                    case "multiple":
+                    case "in_range":
+                        sb.Append(string.Format(" and {0} in ({1}) ", f.Column, QuoteStringInRange(f.Values)));
+                        break;
+                    case "not_in_range":
+                        sb.Append(string.Format(" and {0} not in ({1}) ", f.Column, QuoteStringInRange(f.Values)));
+                        break;
+                    case "number_greater_than":
+                        sb.Append(string.Format(" and {0} > {1} ", f.Column, QuoteNumber(f.Value)));
+                        break;
+                    case "number_greater_than_or_equal_to":
+                        sb.Append(string.Format(" and {0} >= {1} ", f.Column, QuoteNumber(f.Value)));
+                        break;
+                    case "number_less_than":
+                        sb.Append(string.Format(" and {0} < {1} ", f.Column, QuoteNumber(f.Value)));
+                        break;
+                    case "number_less_than_or_equal_to":
+                        sb.Append(string.Format(" and {0} <= {1} ", f.Column, QuoteNumber(f.Value)));
+                        break;
+                    case "number_equal_to":
+                        sb.Append(string.Format(" and {0} = {1} ", f.Column, QuoteNumber(f.Value)));
+                        break;
+                    case "between":
+                        if (!string.IsNullOrEmpty(f.Value) && !string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} between {1} and {2}  ", f.Column, QuoteNumber(f.Value), QuoteNumber(f.Value1)));
+                        if (!string.IsNullOrEmpty(f.Value) && string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} >= {1} ", f.Column, QuoteNumber(f.Value)));
+                        if (string.IsNullOrEmpty(f.Value) && !string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} <= {1} ", f.Column, QuoteNumber(f.Value1)));
+                        break;
+                    case "date_between":
+                        if (!string.IsNullOrEmpty(f.Value) && !string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} between '{1}' and '{2}'  ", f.Column, QuoteString(f.Value), Convert.ToDateTime(QuoteString(f.Value1)).AddDays(1).ToString("yyyy-MM-dd")));
+                        if (!string.IsNullOrEmpty(f.Value) && string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} >= '{1}' ", f.Column, QuoteString(f.Value)));
+                        if (string.IsNullOrEmpty(f.Value) && !string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} <= '{1}' ", f.Column, Convert.ToDateTime(QuoteString(f.Value1)).AddDays(1).ToString("yyyy-MM-dd")));
+                        break;
+                    case "datetime_between":
+                        if (!string.IsNullOrEmpty(f.Value) && !string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} between '{1}' and '{2}'  ", f.Column, QuoteString(f.Value), Convert.ToDateTime(QuoteString(f.Value1)).AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss")));
+                        if (!string.IsNullOrEmpty(f.Value) && string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} >= '{1}' ", f.Column, QuoteString(f.Value)));
+                        if (string.IsNullOrEmpty(f.Value) && !string.IsNullOrEmpty(f.Value1))
+                            sb.Append(string.Format(" and {0} <= '{1}' ", f.Column, Convert.ToDateTime(QuoteString(f.Value1)).AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss")));
+                        break;
+                    case "date_greater_than":
+                        sb.Append(string.Format(" and {0} > '{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "date_greater_than_or_equal_to":
+                        sb.Append(string.Format(" and {0} >= '{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "date_less_than":
+                        sb.Append(string.Format(" and {0} < '{1}' ", f.Column, Convert.ToDateTime(QuoteString(f.Value)).AddDays(1).ToString("yyyy-MM-dd")));
+                        break;
+                    case "date_less_than_or_equal_to":
+                        sb.Append(string.Format(" and {0} <= '{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                    case "date_equal_to":
+                        sb.Append(string.Format(" and {0} = '{1}' ", f.Column, QuoteString(f.Value)));
+                        break;
+                }
+            }
+
+            return sb.ToString();
+        }
+
+        public static string QuoteStringCNInRange(string?[] values)
+        {
+            if (values == null || values.Length == 0)
+                return string.Empty;
+
+            var sb = new StringBuilder();
+            foreach (var s in values)
+            {
+                sb.Append(string.Format(" N'{0}', ", QuoteString(s)));
+            }
+            return sb.ToString()[..(sb.Length - 2)];
+        }
+
+        public static string QuoteStringInRange(string?[]? values)
+        {
+            if (values == null || values.Length == 0)
+                return string.Empty;
+
+            var sb = new StringBuilder();
+            foreach (var s in values)
+            {
+                sb.Append(string.Format(" '{0}', ", QuoteString(s)));
+            }
+            return sb.ToString()[..(sb.Length - 2)];
+        }
+
+        public static string QuoteNumber(string? s)
+        {
+            var v = 0;
+            if (!int.TryParse(s, out v))
+                return "0";
+            return s;
+        }
+
+        public static string QuoteString(string? s)
+        {
+            if (s == null)
+                s = string.Empty;
+
+            return s.Replace("'", "''");
+        }
+    }
 }
