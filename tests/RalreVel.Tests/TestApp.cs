@@ -46,14 +46,26 @@ public static class TestApp
         return provider;
     }
 
-    public static async Task<WebApplication> StartHost(Action<IServiceCollection> configure = null)
+    /// <summary>
+    /// A Kestrel host as an app starts it; settings, when given, are one more JSON file of the app folder.
+    /// </summary>
+    public static async Task<WebApplication> StartHost(string settings = null)
     {
         Start();
+        var file = Path.Combine(AppContext.BaseDirectory, "override.json");
+        if (settings != null)
+            File.WriteAllText(file, settings);
         var builder = WebApplication.CreateBuilder();
         builder.Logging.ClearProviders();
         builder.Services.AddControllers().AddApplicationPart(typeof(TestApp).Assembly);
-        builder.Services.Initialize();
-        configure?.Invoke(builder.Services);
+        try
+        {
+            builder.Services.Initialize();
+        }
+        finally
+        {
+            File.Delete(file);
+        }
         var app = builder.Build();
         app.UseAuthentication();
         app.UseAuthorization();

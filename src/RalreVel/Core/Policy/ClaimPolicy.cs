@@ -67,8 +67,7 @@ namespace RalreVel.Core.Policy
                 {
                     return null;
                 }
-                var claim = jt.GetClaim(claimType);
-                if (claim != null) claimValue = claim.Value;
+                if (jt.TryGetClaim(claimType, out var claim)) claimValue = claim.Value;
             }
             return claimValue;
         }
