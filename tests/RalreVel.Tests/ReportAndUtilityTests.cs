@@ -182,5 +182,6 @@ public class ReportAndUtilityTests
         log.WriteToFile("rolled");
         Assert.StartsWith("first" + Environment.NewLine + "xxx", File.ReadAllText(baseName + ".log"));
         Assert.Equal("rolled" + Environment.NewLine, File.ReadAllText(baseName + "-1.log"));
+        Directory.Delete(directory, true);
     }
 }

@@ -106,6 +106,16 @@ public class WebTests
         return client;
     }
 
+    /// <summary>
+    /// A client app's scope whose service requests go to the host.
+    /// </summary>
+    private static IServiceScope ClientScope(WebApplication app)
+    {
+        var configuration = new ConfigurationBuilder().AddConfiguration(ServiceExtensions.GetConfiguration())
+            .AddInMemoryCollection(new Dictionary<string, string> { ["RalreVel:ServiceRequest:BaseAddress"] = app.Urls.First() + "/client/" }).Build();
+        return TestApp.Start(services => services.AddSingleton<IConfiguration>(configuration)).CreateScope();
+    }
+
     private static string Token(Action<JwtOptions> change)
     {
         var options = new JwtOptions { Secret = "ralrevel-tests-secret-0123456789abcdef", Issuer = "RalreVel", Audience = "RalreVel.Tests", AccessExpireMins = 30 };
@@ -168,9 +178,7 @@ public class WebTests
     public async Task ServiceRequestCallsTheServerWithTokenAndLocale()
     {
         await using var app = await TestApp.StartHost();
-        var configuration = new ConfigurationBuilder().AddConfiguration(ServiceExtensions.GetConfiguration())
-            .AddInMemoryCollection(new Dictionary<string, string> { ["RalreVel:ServiceRequest:BaseAddress"] = app.Urls.First() + "/client/" }).Build();
-        using var scope = TestApp.Start(services => services.AddSingleton<IConfiguration>(configuration)).CreateScope();
+        using var scope = ClientScope(app);
         var request = scope.ServiceProvider.GetRequiredService<IServiceRequest>();
 
         var echo = await request.GetAsync<Dictionary<string, string>>("echo");
@@ -183,7 +191,7 @@ public class WebTests
         Assert.Equal("h", (await request.GetWithHeadersAsync<Dictionary<string, string>>("echo", headers))["X-Extra"]);
         Assert.Equal("?a=1&b=2", (await request.GetWithHeadersAndQueryAsync<Dictionary<string, string>>("echo", headers, query))["Query"]);
 
-        var context = new LoginContext(configuration);
+        var context = new LoginContext(scope.ServiceProvider.GetRequiredService<IConfiguration>());
         context.SetToken("t2");
         context.SetCulture("zh-cn");
         request.SetContext(context);
@@ -218,9 +226,7 @@ public class WebTests
     public async Task ServiceRequestTurnsErrorsIntoExceptions()
     {
         await using var app = await TestApp.StartHost();
-        var configuration = new ConfigurationBuilder().AddConfiguration(ServiceExtensions.GetConfiguration())
-            .AddInMemoryCollection(new Dictionary<string, string> { ["RalreVel:ServiceRequest:BaseAddress"] = app.Urls.First() + "/client/" }).Build();
-        using var scope = TestApp.Start(services => services.AddSingleton<IConfiguration>(configuration)).CreateScope();
+        using var scope = ClientScope(app);
         var request = scope.ServiceProvider.GetRequiredService<IServiceRequest>();
 
         Assert.Equal("没有权限", (await Assert.ThrowsAsync<Exception>(() => request.GetAsync<string>("forbidden"))).Message);
