@@ -54,6 +54,7 @@ namespace System
                  NUMBER_EQUAL_TO,
                  BETWEEN,
                  DATE_BETWEEN,
+                 DATETIME_BETWEEN,
                  DATE_GREATER_THAN,
                  DATE_GREATER_THAN_OR_EQUAL_TO,
                  DATE_LESS_THAN,

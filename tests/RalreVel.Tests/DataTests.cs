@@ -40,6 +40,14 @@ public class NotesController : ControllerBase
         return new ObjectResult(new ValidatedException("rejected"));
     }
 
+    [HttpPost("{title}/fail")]
+    [UnitOfWork]
+    public IActionResult Fail(string title)
+    {
+        notes.InsertNow(new Note { Title = title });
+        throw new InvalidOperationException("failed");
+    }
+
     [HttpPut("{id}/{body}")]
     public IActionResult UpdateBody(int id, string body)
     {
@@ -186,9 +194,11 @@ public class DataTests
 
         (await client.PostAsync($"notes/{key}kept", null)).EnsureSuccessStatusCode();
         await client.PostAsync($"notes/{key}dropped/reject", null);
+        Assert.Equal(System.Net.HttpStatusCode.InternalServerError, (await client.PostAsync($"notes/{key}failed/fail", null)).StatusCode);
 
         Assert.NotNull(Row(key + "kept"));
         Assert.Null(InScope(sp => sp.GetRequiredService<IRepository<Note>>().DetachedEntities.SingleOrDefault(x => x.Title == key + "dropped")));
+        Assert.Null(InScope(sp => sp.GetRequiredService<IRepository<Note>>().DetachedEntities.SingleOrDefault(x => x.Title == key + "failed")));
     }
 
     [Fact]

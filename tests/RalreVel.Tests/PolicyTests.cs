@@ -81,28 +81,29 @@ public class PolicyTests
                 new SearchFilter("a.NAME", "start_contain", "an"), new SearchFilter("a.NAME", "end_contain", "an"), new SearchFilter("a.NAME", "cn_contain", "安"),
                 new SearchFilter("a.NAME", "cn_start_contain", "安"), new SearchFilter("a.NAME", "cn_end_contain", "安"),
             }));
+        Assert.Throws<ValidatedException>(() => SearchFilter.ComposeWhereClause(new[] { new SearchFilter("first name", "equal_to", "Ann") }));
     }
 
     [Fact]
     public void ComposeWhereClauseForValueLists()
     {
         var values = new[] { "A", "B'C" };
-        Assert.Equal(" and a.CODE in ( 'A',  'B''C')  and a.CODE not in ( 'A',  'B''C')  and a.CODE in ( N'A',  N'B''C') ",
+        Assert.Equal(" and a.CODE in ( 'A',  'B''C')  and a.CODE not in ( 'A',  'B''C')  and a.CODE in ( N'A',  N'B''C')  and a.CODE in ( 'A',  'B''C') ",
             SearchFilter.ComposeWhereClause(new[]
             {
                 new SearchFilter("a.CODE", "in_range", "A") { Values = values }, new SearchFilter("a.CODE", "not_in_range", "A") { Values = values },
-                new SearchFilter("a.CODE", "cn_multiple", "A") { Values = values },
+                new SearchFilter("a.CODE", "cn_multiple", "A") { Values = values }, new SearchFilter("a.CODE", "multiple", null) { Values = values },
             }));
     }
 
     [Fact]
     public void ComposeWhereClauseForNumbersAndRanges()
     {
-        Assert.Equal(" and a.QTY > 0  and a.QTY >= 2  and a.QTY < 3  and a.QTY <= 4  and a.QTY = 5  and a.QTY between 1 and 9   and a.QTY >= 1  and a.QTY <= 9 ",
+        Assert.Equal(" and a.QTY > 0  and a.QTY >= 2  and a.QTY < 2.5  and a.QTY <= 4  and a.QTY = 5  and a.QTY between 1 and 9   and a.QTY >= 1  and a.QTY <= 9 ",
             SearchFilter.ComposeWhereClause(new[]
             {
                 new SearchFilter("a.QTY", "number_greater_than", "x"), new SearchFilter("a.QTY", "number_greater_than_or_equal_to", "2"),
-                new SearchFilter("a.QTY", "number_less_than", "3"), new SearchFilter("a.QTY", "number_less_than_or_equal_to", "4"),
+                new SearchFilter("a.QTY", "number_less_than", "2.5"), new SearchFilter("a.QTY", "number_less_than_or_equal_to", "4"),
                 new SearchFilter("a.QTY", "number_equal_to", "5"), new SearchFilter("a.QTY", "between", "1") { Value1 = "9" },
                 new SearchFilter("a.QTY", "between", "1"), new SearchFilter("a.QTY", "between", null) { Value1 = "9" }, new SearchFilter("a.QTY", "between", null),
             }));
@@ -153,6 +154,9 @@ public class PolicyTests
         headers.Clear();
         var mappings = new Dictionary<string, Dictionary<string, object>> { ["Status"] = new() { ["A"] = "Active", ["B"] = "Blocked" } };
         Assert.Equal("Status: Active,Blocked", criteria.PackSearchCriteriaDisplay(ref headers, ref where, mappings).Last());
+        headers.Clear();
+        mappings = new Dictionary<string, Dictionary<string, object>> { ["Status"] = new() { ["A"] = "Active" } };
+        Assert.Equal("Status: Active,B", criteria.PackSearchCriteriaDisplay(ref headers, ref where, mappings).Last());
     }
 
     [Fact]
@@ -162,6 +166,7 @@ public class PolicyTests
         var selections = new SearchCriteria(scope.ServiceProvider).Selections;
         Assert.Equal(new[] { SearchCriteria.KEY_FILTER_OPERATOR, SearchCriteria.KEY_FILTER_TYPE }, selections.Select(x => x.Key));
         Assert.Equal("介于", selections[0].BindOptions.Single(x => x.BindValue == SearchFilterOperatorPolicy.BETWEEN).DisplayName);
+        Assert.Equal("日期时间介于", selections[0].BindOptions.Single(x => x.BindValue == SearchFilterOperatorPolicy.DATETIME_BETWEEN).DisplayName);
         Assert.Equal("数值", selections[1].BindOptions.Single(x => x.BindValue == SearchFilterTypePolicy.NUMBER).DisplayName);
     }
 }

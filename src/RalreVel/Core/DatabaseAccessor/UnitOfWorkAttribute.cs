@@ -50,9 +50,10 @@ public class UnitOfWorkAttribute : ActionFilterAttribute
 
         try
         {
-            // When the result value is a ValidatedException or ServiceErrorException, Complete is
-            // not called, so disposing the scope rolls the work back.
-            if (context.Result is ObjectResult objectResult &&
+            // When the action threw, or its result value is a ValidatedException or
+            // ServiceErrorException, Complete is not called, so disposing the scope rolls the work back.
+            if (context.Exception != null ||
+                context.Result is ObjectResult objectResult &&
                 objectResult.Value is ValidatedException or ServiceErrorException)
             {
                 commitTransaction = true;

@@ -114,7 +114,7 @@ namespace RalreVel.Core.Service
                             List<string> xx = new List<string>();
                             foreach (var yy in filter.Values)
                             {
-                                xx.Add(mappings[header.BindingName][yy].ToString());
+                                xx.Add(mappings.TryGetValue(header.BindingName, out var mapping) && mapping.TryGetValue(yy, out var text) ? text.ToString() : yy);
                             }
                             theValue = QuotedList.ToDelimiteredList(xx.ToArray());
                         }

@@ -3,8 +3,10 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using QuotedList = System.QuotedString;
 
 namespace RalreVel.Core.Service
@@ -219,12 +221,16 @@ namespace RalreVel.Core.Service
             foreach (SearchFilter f in searchFilters)
             {
                 if (string.IsNullOrEmpty(f.Value) &&
+                    (f.Values == null || f.Values.Length == 0) &&
                     f.Operator != "date_between" &&
                     f.Operator != "between" &&
                     f.Operator != "datetime_between")
                 {
                     continue;
                 }
+
+                if (!Regex.IsMatch(f.Column ?? string.Empty, @"^\w+(\.\w+)*$"))
+                    throw new ValidatedException(string.Format("column:{0}", f.Column));
 
                 switch (f.Operator)
                 {
@@ -349,8 +355,8 @@ namespace RalreVel.Core.Service
 
         public static string QuoteNumber(string? s)
         {
-            var v = 0;
-            if (!int.TryParse(s, out v))
+            var v = 0m;
+            if (!decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 return "0";
             return s;
         }
