@@ -42,10 +42,8 @@ namespace RalreVel
         /// <returns></returns>
         public static R GetBaseTypeScopeService<R>(string name)
         {
-            using (IServiceScope scope = ApplicationServiceContext.ServiceProvider.CreateScope())
-            {
-                return scope.ServiceProvider.GetRequiredKeyedService<R>(name);
-            }
+            IServiceScope scope = ApplicationServiceContext.ServiceProvider.CreateScope();
+            return scope.ServiceProvider.GetRequiredKeyedService<R>(name);
         }
 
     }

@@ -33,6 +33,7 @@ public class StartupTests
         Assert.Equal("Copyright RalreVel Tests", ApplicationServiceContext.Context.DefaultCopyright);
         Assert.Equal("RalreVel Tests", ApplicationServiceContext.Context.DefaultTitle);
         Assert.Equal("zh-cn", ApplicationServiceContext.Configuration["RalreVel:Culture"]);
+        Assert.Equal("logs", ApplicationServiceContext.Configuration["Logging:LogFileDirectory"]);
         Assert.Same(provider.GetRequiredService<TestMasters>(), ApplicationServiceContext.localeMessageManager);
         Assert.Same(provider.GetRequiredService<TestMasters>(), ApplicationServiceContext.securityMasterManager);
         Assert.NotNull(provider.GetService<JwtGenerate>());
@@ -45,6 +46,8 @@ public class StartupTests
         TestApp.Start();
 
         Assert.Equal("Hello Ann", ServiceHelper.GetInterfaceService<IGreetingService>().Greet("Ann"));
+        Assert.IsType<TidyService>(ServiceHelper.GetInterfaceService<ITidyService>());
+        Assert.IsType<TidyRequest>(ServiceHelper.GetInterfaceService<ITidyRequest>());
         Assert.True(YesNoPolicy.IsYes(ServiceHelper.GetTypeService<YesNoPolicy>().GetValues()[0]));
         Assert.IsType<ServiceRequest>(ServiceHelper.GetInterfaceService<IServiceRequest>());
         Assert.NotNull(ServiceHelper.GetTypeService<HttpRequest>().GetHttpClient());
@@ -55,14 +58,17 @@ public class StartupTests
         Assert.Equal(new[] { "cleanup", "report" }, body.Keys.Order());
 
         var handled = ServiceHelper.GetService<IEnumerable<INoteEvents>>().Select(x => x.Handle(ServiceHelper.GetService<INotePublisher>().Publish("7")));
-        Assert.Equal(new[] { "index 7", "mail 7" }, handled.Order());
+        Assert.Equal(new[] { "archive 7", "index 7", "mail 7" }, handled.Order());
 
         Assert.NotNull(ServiceHelper.GetTypeService<NoteForm>());
         Assert.NotNull(ServiceHelper.GetTypeService<NoteGrid>());
         var page = ServiceHelper.GetBaseTypeService<AbstractPage>(nameof(NotePage));
         Assert.IsType<NotePage>(page);
-        Assert.NotEqual(page.Instance, ServiceHelper.GetBaseTypeScopeService<AbstractPage>(nameof(NotePage)).Instance);
+        var scopedPage = Assert.IsType<NotePage>(ServiceHelper.GetBaseTypeScopeService<AbstractPage>(nameof(NotePage)));
+        Assert.NotEqual(page.Instance, scopedPage.Instance);
+        Assert.Equal("ralrevel_test", scopedPage.Notes.ExecuteScalar("SELECT DATABASE()"));
 
         Assert.Contains(ServiceHelper.GetService<IEnumerable<IAuthorizationHandler>>(), x => x is AuthorizationHandler);
+        Assert.Contains(ServiceHelper.GetService<IEnumerable<IAuthorizationHandler>>(), x => x is TidyAuthorizer);
     }
 }

@@ -1,14 +1,17 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using RalreVel.Core.Authorization;
 using RalreVel.Core.DatabaseAccessor;
 using RalreVel.Core.DatabaseAccessor.Entity;
 using RalreVel.Core.DependencyInjection.EFCore;
 using RalreVel.Core.DependencyInjection.EventBuses;
 using RalreVel.Core.DependencyInjection.Form;
+using RalreVel.Core.DependencyInjection.Request;
 using RalreVel.Core.DependencyInjection.Task;
 using RalreVel.Core.Policy;
 using RalreVel.Core.Service;
@@ -146,6 +149,36 @@ public class GreetingService : IGreetingService
     public string Greet(string name) => "Hello " + name;
 }
 
+/// <summary>
+/// Classes whose first interface is a System one, so the packs must find their own interface.
+/// </summary>
+public abstract class Disposable : IDisposable
+{
+    public bool Disposed { get; private set; }
+    public void Dispose() => Disposed = true;
+}
+
+public interface ITidyService : IService
+{
+}
+
+public class TidyService : Disposable, ITidyService
+{
+}
+
+public interface ITidyRequest : IRequest
+{
+}
+
+public class TidyRequest : Disposable, ITidyRequest
+{
+}
+
+public class TidyAuthorizer : Disposable, IAuthorizationHandler, IAuthorize
+{
+    public Task HandleAsync(AuthorizationHandlerContext context) => Task.CompletedTask;
+}
+
 public class CleanupTask : IScheduleTask
 {
     public void Run(Dictionary<string, string> bodyDict) => bodyDict["cleanup"] = "done";
@@ -169,6 +202,11 @@ public class NoteMailer : INoteEvents
 public class NoteIndexer : INoteEvents
 {
     public string Handle(EventData data) => "index " + data.EventId;
+}
+
+public class NoteArchiver : Disposable, INoteEvents
+{
+    public string Handle(EventData data) => "archive " + data.EventId;
 }
 
 public interface INotePublisher : IEventPublisher
@@ -198,6 +236,12 @@ public class AbstractPage : IForm
 
 public class NotePage : AbstractPage
 {
+    public NotePage(IRepository<Note> notes)
+    {
+        Notes = notes;
+    }
+
+    public IRepository<Note> Notes { get; }
 }
 
 /// <summary>

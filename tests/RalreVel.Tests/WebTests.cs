@@ -15,6 +15,7 @@ using RalreVel.Core.Application.Builders;
 using RalreVel.Core.Application.Options;
 using RalreVel.Core.Authorization;
 using RalreVel.Core.DatabaseAccessor.Entity;
+using RalreVel.Core.DependencyInjection.Form;
 using RalreVel.Core.DependencyInjection.Request;
 using RalreVel.Core.Policy;
 using RalreVel.Core.Request;
@@ -50,6 +51,23 @@ public class IdentityController : ControllerBase
         service.UserId, service.Locale, ClaimPolicy.GetClaimValue(accessor, ClaimPolicy.ROLE),
         ClaimPolicy.GetHeaderKeyValue(accessor, ClaimPolicy.HEADER_LOCALE), ClaimPolicy.GetJwtBearerToken(accessor.HttpContext),
     };
+
+    private static int arrivals;
+    private static readonly TaskCompletionSource bothArrived = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    /// <summary>
+    /// Resolves ApplicationServiceContext, waits for a second request to do the same, then tells
+    /// whether the static Context is still this request's own.
+    /// </summary>
+    [HttpGet("context")]
+    public async Task<bool> OwnContext()
+    {
+        HttpContext.RequestServices.GetRequiredService<ApplicationServiceContext>();
+        if (Interlocked.Increment(ref arrivals) == 2)
+            bothArrived.SetResult();
+        await bothArrived.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return ApplicationServiceContext.Context == HttpContext.RequestServices.GetRequiredService<IContext>();
+    }
 
     [HttpGet("who/{userId}")]
     public string WhoAs(string userId)
@@ -172,6 +190,14 @@ public class WebTests
         using var scope = app.Services.CreateScope();
         var outside = scope.ServiceProvider.GetRequiredService<IApplicationService>();
         Assert.Equal(("", "zh-cn"), (outside.UserId, outside.Locale));
+    }
+
+    [Fact]
+    public async Task ConcurrentRequestsKeepTheirOwnStaticContext()
+    {
+        await using var app = await TestApp.StartHost();
+        using var client = Client(app);
+        Assert.Equal(new[] { "true", "true" }, await Task.WhenAll(client.GetStringAsync("identity/context"), client.GetStringAsync("identity/context")));
     }
 
     [Fact]

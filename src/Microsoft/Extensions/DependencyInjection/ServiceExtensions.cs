@@ -66,7 +66,10 @@ namespace Microsoft.Extensions.DependencyInjection
             var builder = new ConfigurationBuilder();
             string executeDirectory = AppContext.BaseDirectory;
             //鎖定設定檔目錄
-            var configPaths = (builder.Build().GetSection("ConfigurationScanDirectories").Get<string[]>() ?? Array.Empty<string>())
+            var scanBuilder = new ConfigurationBuilder();
+            foreach (var file in Directory.GetFiles(executeDirectory, "*.json", SearchOption.TopDirectoryOnly).Where(u => !Path.GetFileName(u).Contains(moduleName)))
+                scanBuilder.AddJsonFile(file, true, false);
+            var configPaths = (scanBuilder.Build().GetSection("ConfigurationScanDirectories").Get<string[]>() ?? Array.Empty<string>())
                 .Select(u => Path.Combine(executeDirectory, u));
             var configFiles = new[] { executeDirectory }
                 .Concat(configPaths)

@@ -44,4 +44,14 @@ public static class TypeExtensions
         var attribute = type.GetProperty(propertyName)?.GetCustomAttribute<TAttribute>();
         return attribute == null ? default : valueSelector(attribute);
     }
+
+    /// <summary>
+    /// 按约定注册时所用的接口：先取继承标记接口者，再取其他非 System 接口，再取标记接口本身，System 接口最后
+    /// </summary>
+    public static Type GetServiceInterface(this Type type, Type marker)
+    {
+        return type.GetInterfaces()
+            .OrderBy(x => x != marker && marker.IsAssignableFrom(x) ? 0 : (x.Namespace + ".").StartsWith("System.") ? 3 : x == marker ? 2 : 1)
+            .FirstOrDefault();
+    }
 }

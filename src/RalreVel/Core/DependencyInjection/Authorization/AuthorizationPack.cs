@@ -93,9 +93,9 @@ public class AuthorizationPack : RalreVelPack
 
         foreach (var type in types)
         {
-            // Each implementation is registered under its first interface only; the order
-            // GetInterfaces returns is not guaranteed.
-            services.AddScoped(type.GetInterfaces().FirstOrDefault(), type);
+            // Each implementation is registered under one interface only, its own rather than a
+            // System one such as IDisposable.
+            services.AddScoped(type.GetServiceInterface(baseType), type);
         }
 
         services.AddSingleton(new JwtGenerate(section.Jwt));

@@ -27,7 +27,7 @@ namespace RalreVel.Core.DependencyInjection.EventBuses
                 // AddScoped rather than TryAdd, so several publishers on one interface are all
                 // kept. A collection resolve returns them all, while a single resolve returns the
                 // last.
-                services.AddScoped(serviceClasses1.GetInterfaces().FirstOrDefault(), serviceClasses1);
+                services.AddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
             }
 
             baseType = typeof(IEventSubscriber);
@@ -40,7 +40,7 @@ namespace RalreVel.Core.DependencyInjection.EventBuses
             {
                 // Subscribers sharing an interface are likewise all kept, so resolving them as a
                 // collection returns every subscriber.
-                services.AddScoped(serviceClasses1.GetInterfaces().FirstOrDefault(), serviceClasses1);
+                services.AddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
             }
             return services;
         }

@@ -8,13 +8,27 @@ namespace RalreVel.Core.DependencyInjection.Form
 {
     /// <summary>
     /// Copies scoped services into static fields so code without injection can reach them. Each new
-    /// instance overwrites all of these fields.
+    /// instance overwrites all of these fields; ServiceProvider and Context keep, for the async flow
+    /// that made an instance, that instance's values.
     /// </summary>
     public class ApplicationServiceContext
     {
-        public static IServiceProvider ServiceProvider;
+        private static readonly AsyncLocal<IServiceProvider> flowServiceProvider = new AsyncLocal<IServiceProvider>();
+        private static IServiceProvider sharedServiceProvider;
+        private static readonly AsyncLocal<IContext> flowContext = new AsyncLocal<IContext>();
+        private static IContext sharedContext;
 
-        public static IContext Context;
+        public static IServiceProvider ServiceProvider
+        {
+            get => flowServiceProvider.Value ?? sharedServiceProvider;
+            set => flowServiceProvider.Value = sharedServiceProvider = value;
+        }
+
+        public static IContext Context
+        {
+            get => flowContext.Value ?? sharedContext;
+            set => flowContext.Value = sharedContext = value;
+        }
 
         public static ILocaleMessageManager localeMessageManager;
 
@@ -27,11 +41,10 @@ namespace RalreVel.Core.DependencyInjection.Form
             ServiceProvider = serviceProvider;
             Context = context;
 
-            // GetValue returns null for a missing key, and that replaces the fallback values
-            // LoginContext set.
-            Context.DefaultVersion = configuration.GetValue<string>("RalreVel:DefaultVersion");
-            Context.DefaultCopyright = configuration.GetValue<string>("RalreVel:DefaultCopyright");
-            Context.DefaultTitle = configuration.GetValue<string>("RalreVel:DefaultTitle");
+            // A missing key keeps the fallback values LoginContext set.
+            Context.DefaultVersion = configuration.GetValue<string>("RalreVel:DefaultVersion") ?? Context.DefaultVersion;
+            Context.DefaultCopyright = configuration.GetValue<string>("RalreVel:DefaultCopyright") ?? Context.DefaultCopyright;
+            Context.DefaultTitle = configuration.GetValue<string>("RalreVel:DefaultTitle") ?? Context.DefaultTitle;
             Configuration = configuration;
 
             // Null if no manager is registered.

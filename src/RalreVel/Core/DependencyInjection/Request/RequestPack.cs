@@ -35,9 +35,9 @@ namespace RalreVel.Core.DependencyInjection.Request
             {
                 // Keyed by the simple class name, so two classes with the same name in different
                 // namespaces collide and only the first is kept. Each class is also registered
-                // under its first interface.
+                // under its own request interface.
                 services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
-                services.TryAddScoped(serviceClasses1.GetInterfaces().FirstOrDefault(), serviceClasses1);
+                services.TryAddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
             }
 
             // TryAdd leaves any IContext registered earlier in place.

@@ -41,10 +41,9 @@ namespace RalreVel.Core.DependencyInjection.Service
                 .Where(x => x.IsClass).ToList();
             foreach (var serviceClasses1 in serviceClasses)
             {
-                // Registered only under the first interface GetInterfaces returns, and that order
-                // is not guaranteed. TryAdd keeps the first class registered for an interface and
-                // ignores later ones.
-                services.TryAddScoped(serviceClasses1.GetInterfaces().FirstOrDefault(), serviceClasses1);
+                // Registered only under the class's own service interface. TryAdd keeps the first
+                // class registered for an interface and ignores later ones.
+                services.TryAddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
             }
 
             return services;
