@@ -25,7 +25,7 @@ namespace System
                 string beginName = GetType().Name + "_" + context.GetCulture();
                 if (resNames.Where(x => x.Contains(beginName)).FirstOrDefault() != null)
                     rm = new ResourceManager(Path.GetFileNameWithoutExtension(resNames.Where(x => x.Contains(beginName)).FirstOrDefault()), Assembly.GetAssembly(GetType()));
-                else
+                else if (resNames.Where(x => x.Contains(GetType().Name)).FirstOrDefault() != null)
                     rm = new ResourceManager(Path.GetFileNameWithoutExtension(resNames.Where(x => x.Contains(GetType().Name)).FirstOrDefault()), Assembly.GetAssembly(GetType()));
             }
         }
@@ -84,9 +84,10 @@ namespace System
             string beginName = GetType().Name + "_" + locale;
             if (resNames.Where(x => x.Contains(beginName)).FirstOrDefault() != null)
                 rm = new ResourceManager(Path.GetFileNameWithoutExtension(resNames.Where(x => x.Contains(beginName)).FirstOrDefault()), Assembly.GetAssembly(GetType()));
-            if (rm == null)
+            else
                 rm = new ResourceManager(Path.GetFileNameWithoutExtension(resNames.Where(x => x.Contains(GetType().Name)).FirstOrDefault()), Assembly.GetAssembly(GetType()));
-            return string.Format(rm.GetString(msgId),p);
+            var message = rm.GetString(msgId);
+            return message == null ? null : string.Format(message, p);
         }
 
         public string ComposeMessage(string msgId, string locale)
@@ -97,11 +98,12 @@ namespace System
             string beginName = GetType().Name + "_" + locale;
             if (resNames.Where(x => x.Contains(beginName)).FirstOrDefault() != null)
                 rm = new ResourceManager(Path.GetFileNameWithoutExtension(resNames.Where(x => x.Contains(beginName)).FirstOrDefault()), Assembly.GetAssembly(GetType()));
-            if (rm == null)
+            else
                 rm = new ResourceManager(Path.GetFileNameWithoutExtension(resNames.Where(x => x.Contains(GetType().Name)).FirstOrDefault()), Assembly.GetAssembly(GetType()));
             if (rm == null)
                 return null;
-            return string.Format(rm.GetString(msgId));
+            var message = rm.GetString(msgId);
+            return message == null ? null : string.Format(message);
         }
 
         public TableName<T>[] GetTableName<T>(T[] values)
@@ -121,6 +123,7 @@ namespace System
 
         public Dictionary<string, object> GetDictionary()
         {
+            if (values == null || values.Length == 0) return null;
             Dictionary<string, object> dicRtn = new Dictionary<string, object>();
             foreach (string s in values)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -6,7 +7,7 @@ namespace System
 {
     public class ObjectCopyHelper
     {
-        public static Dictionary<string, List<string>> MapDic = new Dictionary<string, List<string>>();
+        public static ConcurrentDictionary<string, List<string>> MapDic = new ConcurrentDictionary<string, List<string>>();
         public static D Copy<S, D>(S s) where S : class, new() where D : class, new()
         {
             if (s == null) { return default(D); }
@@ -42,17 +43,14 @@ namespace System
                     {
                         if (sourceMap.Keys.Contains(p.Name))
                         {
-                            if (p.PropertyType == sourceMap[p.Name].type)
+                            if (p.PropertyType == sourceMap[p.Name].type && p.CanWrite)
                             {
                                 mapList.Add(p.Name);
                                 p.SetValue(d, sourceMap[p.Name].value);
                             }
                         }
                     }
-                    if(!MapDic.ContainsKey(key))
-                    {
-                        MapDic.Add(key, mapList);
-                    }                   
+                    MapDic.TryAdd(key, mapList);
 
                 }
             }

@@ -69,8 +69,7 @@ namespace System
 
         public static SearchFilterOperatorPolicy GetInstance(IServiceProvider serviceProvider)
         {
-            instance = serviceProvider.GetKeyedService<SearchFilterOperatorPolicy>(typeof(SearchFilterOperatorPolicy).Name);
-            return instance;
+            return instance = serviceProvider.GetKeyedService<SearchFilterOperatorPolicy>(typeof(SearchFilterOperatorPolicy).Name);
         }
     }
 }

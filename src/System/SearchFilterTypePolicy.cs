@@ -37,8 +37,7 @@ namespace System
 
         public static SearchFilterTypePolicy GetInstance(IServiceProvider serviceProvider)
         {
-            instance = serviceProvider.GetKeyedService<SearchFilterTypePolicy>(typeof(SearchFilterTypePolicy).Name);
-            return instance;
+            return instance = serviceProvider.GetKeyedService<SearchFilterTypePolicy>(typeof(SearchFilterTypePolicy).Name);
         }
     }
 }

@@ -18,8 +18,7 @@ namespace System
 
         public static YesNoPolicy GetInstance(IServiceProvider serviceProvider)
         {
-            instance = serviceProvider.GetKeyedService<YesNoPolicy>(typeof(YesNoPolicy).Name);
-            return instance;
+            return instance = serviceProvider.GetKeyedService<YesNoPolicy>(typeof(YesNoPolicy).Name);
         }
 
         public static bool IsYes(string value)

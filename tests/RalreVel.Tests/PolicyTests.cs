@@ -7,6 +7,33 @@ using Xunit;
 
 namespace RalreVel.Tests;
 
+/// <summary>
+/// App policies: one with its own resources, one without, one over the app's locale messages.
+/// </summary>
+public class NoteStatePolicy : AbstractPolicy
+{
+    public NoteStatePolicy(IContext context) : base(context)
+    {
+        values = new[] { "draft" };
+    }
+}
+
+public class NoteKindPolicy : AbstractPolicy
+{
+    public NoteKindPolicy(IContext context) : base(context)
+    {
+        values = new[] { "memo" };
+    }
+}
+
+public class ReadyPolicy : LocalePolicy
+{
+    public ReadyPolicy(IContext context, ILocaleMessageManager localeMessageManager) : base(context, localeMessageManager)
+    {
+        values = new object[] { "ready" };
+    }
+}
+
 public class PolicyTests
 {
     private static IServiceScope Scope(string culture)
@@ -43,6 +70,8 @@ public class PolicyTests
             var types = SearchFilterTypePolicy.GetInstance(scope.ServiceProvider);
             Assert.Equal("Number", types.GetDictionary()[SearchFilterTypePolicy.NUMBER]);
             Assert.Equal(types.GetValues().Length, types.GetBindOptions().Count(x => !string.IsNullOrEmpty(x.DisplayName)));
+            Assert.Equal(new[] { "Draft" }, scope.ServiceProvider.GetRequiredKeyedService<NoteStatePolicy>(nameof(NoteStatePolicy)).GetMessages());
+            Assert.Equal(new string[] { null }, scope.ServiceProvider.GetRequiredKeyedService<NoteKindPolicy>(nameof(NoteKindPolicy)).GetMessages());
         }
     }
 
@@ -55,6 +84,8 @@ public class PolicyTests
         Assert.Null(YesNoPolicy.IsChecked("N"));
         using var scope = Scope("zh-cn");
         Assert.Null(YesNoPolicy.GetInstance(scope.ServiceProvider).ComposeMessage(""));
+        Assert.Null(CoreMessagePolicy.GetInstance(scope.ServiceProvider).ComposeMessage("no_such_message"));
+        Assert.Null(CoreMessagePolicy.GetInstance(scope.ServiceProvider).ComposeMessage("no_such_message", "x"));
         Assert.Null(YesNoPolicy.GetInstance(scope.ServiceProvider).GetComposeMessages(Array.Empty<string>()));
     }
 
@@ -66,6 +97,8 @@ public class PolicyTests
         Assert.Equal("Hello Ann", locale.ComposeMessage("greeting", "Ann"));
         Assert.Equal("Hello {0}", locale.GetDictionary()["greeting"]);
         Assert.Equal("greeting", Assert.Single(locale.GetDataSource()).Value);
+        ((TestMasters)scope.ServiceProvider.GetRequiredService<ILocaleMessageManager>()).InitLocale();
+        Assert.Equal(new[] { "ready" }, scope.ServiceProvider.GetRequiredKeyedService<ReadyPolicy>(nameof(ReadyPolicy)).GetMessages());
         var missing = Assert.Throws<ValidatedException>(() => locale.ComposeMessage("missing"));
         Assert.Equal("locale:LocalePolicy-missing", missing.Message);
     }

@@ -49,6 +49,11 @@ public class ReportAndUtilityTests
         Assert.Equal(new[] { "Order title", "State", "Amount" }, sheet.Row(3).Cells(1, 4).Select(x => x.GetString()).Where(x => x != ""));
         Assert.Equal(("First", 12.5), (sheet.Cell(4, 1).GetString(), sheet.Cell(4, 3).GetDouble()));
         Assert.Equal("Second", sheet.Cell(5, 1).GetString());
+
+        var amounts = new[] { new TemplateHeader { DisplayName = "Amount", BindingName = "Amount" } };
+        var mapped = Assert.IsType<FileStreamResult>(new DataToExcelHelper<OrderRow>(null).ToExcel("Amounts", "Amounts", amounts, Orders, new() { ["Amount"] = new() { ["3"] = "three" } }));
+        using var mappedBook = new XLWorkbook(mapped.FileStream);
+        Assert.Equal(new[] { "12.5", "three" }, mappedBook.Worksheet("Amounts").Column(1).Cells(4, 5).Select(x => x.GetString()));
     }
 
     [Fact]
@@ -120,13 +125,14 @@ public class ReportAndUtilityTests
         public string Name { get; set; }
         public long Count { get; set; }
         public string Extra { get; set; }
+        public string Shared { get; } = "own";
     }
 
     [Fact]
     public void ObjectCopyAndDataTableConversion()
     {
         var copy = ObjectCopyHelper.Copy<Source, Target>(new Source { Name = "n", Count = 3 });
-        Assert.Equal(("n", 0L), (copy.Name, copy.Count));
+        Assert.Equal(("n", 0L, "own"), (copy.Name, copy.Count, copy.Shared));
         Assert.Equal("m", ObjectCopyHelper.Copy<Source, Target>(new Source { Name = "m" }).Name);
         Assert.Null(ObjectCopyHelper.Copy<Source, Target>((Source)null));
         Assert.Equal(new[] { "a", "b" }, ObjectCopyHelper.Copy<Source, Target>(new[] { new Source { Name = "a" }, new Source { Name = "b" } }.AsQueryable()).Select(x => x.Name));

@@ -241,7 +241,7 @@ public class WebTests
         var totals = new List<long>();
         var completed = new TaskCompletionSource<string>();
         var target = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
-        request.DownloadFile("download", target, totals.Add, completed.SetResult);
+        await request.DownloadFile("download", target, totals.Add, completed.SetResult);
         Assert.Equal(target, await completed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(20000, totals.Last());
         Assert.Equal(totals.Order(), totals);
@@ -261,6 +261,7 @@ public class WebTests
         Assert.Equal("Bad Request\r\n\"Name\":[\"Name is required\"]", (await Assert.ThrowsAsync<Exception>(() => request.GetAsync<string>("errors"))).Message);
         Assert.Equal("bad input", (await Assert.ThrowsAsync<ValidatedException>(() => request.GetAsync<string>("validated"))).Message);
         Assert.Equal("service down", (await Assert.ThrowsAsync<ServiceErrorException>(() => request.GetAsync<string>("service-error"))).Message);
+        Assert.Equal("Not Found", (await Assert.ThrowsAsync<Exception>(() => request.DownloadFile("missing", Path.GetTempFileName(), null, null))).Message);
     }
 
     [Fact]

@@ -17,8 +17,7 @@ namespace RalreVel.Core.Policy
 		public static CoreMessagePolicy instance;
         public static CoreMessagePolicy GetInstance(IServiceProvider serviceProvider)
         {
-            instance = serviceProvider.GetKeyedService<CoreMessagePolicy>(typeof(CoreMessagePolicy).Name);
-            return instance;
+            return instance = serviceProvider.GetKeyedService<CoreMessagePolicy>(typeof(CoreMessagePolicy).Name);
         }
     }
 }

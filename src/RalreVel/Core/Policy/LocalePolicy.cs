@@ -33,7 +33,7 @@ namespace RalreVel.Core.Policy
             List<string> result = new List<string>();
             foreach (string item in values)
             {
-                result.Add(ComposeMessage(Name, item));
+                result.Add(ComposeMessage(item));
             }
             return result.ToArray();
         }

@@ -136,7 +136,7 @@ namespace RalreVel.Core.Report
                 FileName = file,
                 UseShellExecute = true
             };
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
         public string ToExcelFile(string worksheetName, string title, List<string> subTitle, TemplateHeader[] headers, T[] datas, Dictionary<string, Dictionary<string, object>> mappings, DataValueFormatOperation dataValueOperation, CellTypeFormatOperation cellOperation, XLWorksheetOperation xLWorksheetOperation)
         {
@@ -256,8 +256,8 @@ namespace RalreVel.Core.Report
                                 {//一般狀況
                                     if (mappings != null && mappings.ContainsKey(header.BindingName))
                                     {
-                                        if (mappings[header.BindingName].ContainsKey((string)value))
-                                            rowData[colIndex] = mappings[header.BindingName][(string)value];
+                                        if (mappings[header.BindingName].ContainsKey(value.ToString()))
+                                            rowData[colIndex] = mappings[header.BindingName][value.ToString()];
                                         else
                                             rowData[colIndex] = value;
                                     }
@@ -293,7 +293,7 @@ namespace RalreVel.Core.Report
             sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex, headers.Length).Style.Fill.PatternType = XLFillPatternValues.Solid;
             sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex, headers.Length).Style.Fill.SetBackgroundColor(XLColor.Silver);
 
-            var etagRange = sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex + datas.Length, headers.Length);
+            var etagRange = sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex + (datas?.Length ?? 0), headers.Length);
             etagRange.Style.Border.TopBorder = XLBorderStyleValues.Thin;
             etagRange.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
             etagRange.Style.Border.LeftBorder = XLBorderStyleValues.Thin;
@@ -304,7 +304,7 @@ namespace RalreVel.Core.Report
             colIndex = 1;
             foreach (var header in headers)
             {
-                if (header.Width == -1) sheet.Column(colIndex).AdjustToContents(TableHeaderRowIndex, TableHeaderRowIndex + datas.Length, 10, 100);
+                if (header.Width == -1) sheet.Column(colIndex).AdjustToContents(TableHeaderRowIndex, TableHeaderRowIndex + (datas?.Length ?? 0), 10, 100);
                 colIndex++;
             }
             if (xLWorksheetOperation != null) xLWorksheetOperation(sheet, datas);

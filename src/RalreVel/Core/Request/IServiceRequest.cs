@@ -41,10 +41,10 @@ namespace RalreVel.Core.Request
         Task PostAsync(string api);
 
         /// <summary>
-        /// Returns void, so the caller cannot await the download. Completion is reported only
-        /// through completedCallback, and progress arrives as a long.
+        /// The returned task ends when the file is written, and fails with the request's error.
+        /// Completion is also reported through completedCallback, and progress arrives as a long.
         /// </summary>
-        void DownloadFile(string api, string filePath, Action<long> progressCallback, Action<string> completedCallback);
+        Task DownloadFile(string api, string filePath, Action<long> progressCallback, Action<string> completedCallback);
 
         Task<R> PostAsync<R>(string api, MultipartFormDataContent data);
 

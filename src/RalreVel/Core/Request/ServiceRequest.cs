@@ -349,7 +349,7 @@ namespace RalreVel.Core.Request
         /// Posts with an empty body and streams the response to filePath, overwriting any existing
         /// file.
         /// </summary>
-        public async void DownloadFile(String api, String filePath,
+        public async Task DownloadFile(String api, String filePath,
             Action<Int64>? progressCallback = null,
             Action<String>? completedCallback = null)
         {
