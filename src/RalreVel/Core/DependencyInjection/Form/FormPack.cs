@@ -59,8 +59,8 @@ namespace RalreVel.Core.DependencyInjection.Form
                 services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
             }
 
-            // Scoped, so the static fields are refilled every time a scope resolves it, for that
-            // scope's async flow.
+            // Scoped, so the static fields are refilled every time a scope resolves it; that async
+            // flow keeps its own ServiceProvider and Context.
             services.TryAddScoped<ApplicationServiceContext>();
             return services;
         }
