@@ -111,11 +111,11 @@ namespace System
             if (values == null || values.Length == 0) return null;
             TableName<T> tmp = null;
             List<TableName<T>> rtnList = new List<TableName<T>>();
-            foreach (T five in values)
+            foreach (T value in values)
             {
                 tmp = new TableName<T>();
-                tmp.DisplayName = ComposeMessage(five.ToString(), context.GetCulture());
-                tmp.Value = five;
+                tmp.DisplayName = ComposeMessage(value.ToString(), context.GetCulture());
+                tmp.Value = value;
                 rtnList.Add(tmp);
             }
             return rtnList.ToArray();
@@ -137,11 +137,11 @@ namespace System
             if (values == null || values.Length == 0) return null;
             TableName<string> tmp = null;
             List<TableName<string>> rtnList = new List<TableName<string>>();
-            foreach (string five in values)
+            foreach (string value in values)
             {
                 tmp = new TableName<string>();
-                tmp.DisplayName = ComposeMessage(five, context.GetCulture());
-                tmp.Value = five;
+                tmp.DisplayName = ComposeMessage(value, context.GetCulture());
+                tmp.Value = value;
                 rtnList.Add(tmp);
             }
             return rtnList.ToArray();
@@ -152,11 +152,11 @@ namespace System
             if (values == null || values.Length == 0) return null;
             TableName<string> tmp = null;
             List<TableName<string>> rtnList = new List<TableName<string>>();
-            foreach (string five in values)
+            foreach (string value in values)
             {
                 tmp = new TableName<string>();
-                tmp.DisplayName = ComposeMessage(five, locale);
-                tmp.Value = five;
+                tmp.DisplayName = ComposeMessage(value, locale);
+                tmp.Value = value;
                 rtnList.Add(tmp);
             }
             return rtnList.ToArray();
@@ -167,11 +167,11 @@ namespace System
             if (values == null || values.Length == 0) return null;
             TableName<string> tmp = null;
             List<TableName<string>> rtnList = new List<TableName<string>>();
-            foreach (string five in values)
+            foreach (string value in values)
             {
                 tmp = new TableName<string>();
-                tmp.DisplayName = ComposeMessage(five, context.GetCulture());
-                tmp.Value = five;
+                tmp.DisplayName = ComposeMessage(value, context.GetCulture());
+                tmp.Value = value;
                 rtnList.Add(tmp);
             }
             return rtnList.ToArray();

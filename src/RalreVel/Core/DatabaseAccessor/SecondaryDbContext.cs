@@ -99,10 +99,10 @@ public class SecondaryDbContext : DbContext
     {
         if (SkipAudit)
             return;
-        var entitys = this.ChangeTracker.Entries().Where(u => u.State == EntityState.Modified || u.State == EntityState.Added || u.State == EntityState.Deleted).ToList();
+        var entries = this.ChangeTracker.Entries().Where(u => u.State == EntityState.Modified || u.State == EntityState.Added || u.State == EntityState.Deleted).ToList();
 
-        if (entitys == null || entitys.Count < 1) return;
-        var Now = DateTime.Now;
+        if (entries == null || entries.Count < 1) return;
+        var now = DateTime.Now;
         // The identity name is preferred. The "UserId" claim is used only for an authenticated
         // user. Otherwise the stamp is an empty string, never null.
         var userId = httpContextAccessor.HttpContext?.User?.Identity?.Name; 
@@ -116,41 +116,41 @@ public class SecondaryDbContext : DbContext
             }
         }
 
-        foreach (var entity in entitys)
+        foreach (var entity in entries)
         {
             // Deleted entries are logged but not stamped.
             if (entity.State != EntityState.Added && entity.State != EntityState.Modified)
                 continue;
 
-            var propertyNames = entity.OriginalValues.Properties;
+            var properties = entity.OriginalValues.Properties;
             var currentValues = entity.CurrentValues;
 
-            foreach (var propertyName in propertyNames)
+            foreach (var property in properties)
             {
 
-                var dateDogName = propertyName.Name;
+                var propertyName = property.Name;
 
 
                 // Matching is by exact property name, so any entity with these names gets stamped.
                 // Created fields are set only on insert, and Updated fields on both insert and
                 // update.
-                if (dateDogName == "CreatedBy" && entity.State == EntityState.Added)
+                if (propertyName == "CreatedBy" && entity.State == EntityState.Added)
                 {
-                    currentValues![dateDogName] = userId;
+                    currentValues![propertyName] = userId;
                 }
-                else if (dateDogName == "CreatedDatetime" && entity.State == EntityState.Added)
+                else if (propertyName == "CreatedDatetime" && entity.State == EntityState.Added)
                 {
                     // Each assignment reads the clock again, so these may differ slightly from
-                    // each other and from the Now used in the log line.
-                    currentValues![dateDogName] = DateTime.Now;
+                    // each other and from the time used in the log line.
+                    currentValues![propertyName] = DateTime.Now;
                 }
-                else if (dateDogName == "UpdatedBy")
+                else if (propertyName == "UpdatedBy")
                 {
-                    currentValues![dateDogName] = userId;
+                    currentValues![propertyName] = userId;
                 }
-                else if (dateDogName == "UpdatedDatetime")
+                else if (propertyName == "UpdatedDatetime")
                 {
-                    currentValues![dateDogName] = DateTime.Now;
+                    currentValues![propertyName] = DateTime.Now;
                 }
 
 
@@ -158,7 +158,7 @@ public class SecondaryDbContext : DbContext
 
         }
 
-        foreach (var entry in entitys)
+        foreach (var entry in entries)
         {
             var tableName = entry.Metadata.GetTableName() ?? entry.Entity.GetType().Name;
             var action = entry.State;
@@ -180,7 +180,7 @@ public class SecondaryDbContext : DbContext
                     .Select(p => $"{p.Metadata.GetColumnName() ?? p.Metadata.Name} = '{p.CurrentValue?.ToString()?.Replace("'", "''")}'");
                 var modifiedPropsJoinStr = string.Join(", ", modifiedPropsStr);
 
-                logLine = $"[{userId}][{Now.ToString("yyyy-MM-dd HH:mm:ss")}]UPDATE {tableName} SET {modifiedPropsJoinStr} WHERE {keyCondition}";
+                logLine = $"[{userId}][{now.ToString("yyyy-MM-dd HH:mm:ss")}]UPDATE {tableName} SET {modifiedPropsJoinStr} WHERE {keyCondition}";
             }
             else if (action == EntityState.Added)
             {
@@ -193,11 +193,11 @@ public class SecondaryDbContext : DbContext
                 var columns = string.Join(", ", columnProperties.Keys);
                 var values = string.Join(", ", columnProperties.Values.Select(v => $"'{v?.ToString()?.Replace("'", "''")}'"));
 
-                logLine = $"[{userId}][{Now.ToString("yyyy-MM-dd HH:mm:ss")}]INSERT INTO {tableName} ({columns}) VALUES ({values})";
+                logLine = $"[{userId}][{now.ToString("yyyy-MM-dd HH:mm:ss")}]INSERT INTO {tableName} ({columns}) VALUES ({values})";
             }
             else if (action == EntityState.Deleted)
             {
-                logLine = $"[{userId}][{Now.ToString("yyyy-MM-dd HH:mm:ss")}]DELETE FROM {tableName} WHERE {keyCondition}";
+                logLine = $"[{userId}][{now.ToString("yyyy-MM-dd HH:mm:ss")}]DELETE FROM {tableName} WHERE {keyCondition}";
             }
             fileLog?.WriteToFile(logLine);
 

@@ -46,7 +46,7 @@ public class UnitOfWorkAttribute : ActionFilterAttribute
             return;
         }
 
-        bool commitTransaction = false;
+        bool rollbackTransaction = false;
 
         try
         {
@@ -56,10 +56,10 @@ public class UnitOfWorkAttribute : ActionFilterAttribute
                 context.Result is ObjectResult objectResult &&
                 objectResult.Value is ValidatedException or ServiceErrorException)
             {
-                commitTransaction = true;
+                rollbackTransaction = true;
             }
 
-            if (!commitTransaction)
+            if (!rollbackTransaction)
             {
                 scope.Complete();
             }

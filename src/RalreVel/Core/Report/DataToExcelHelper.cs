@@ -289,22 +289,22 @@ namespace RalreVel.Core.Report
             #endregion
             rowIndex = rowIndex + cellDatas.Count();
 
-            int TableHeaderRowIndex = (3 + ((subTitle != null && subTitle.Any()) ? subTitle.Count + 1 : 0));
-            sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex, headers.Length).Style.Fill.PatternType = XLFillPatternValues.Solid;
-            sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex, headers.Length).Style.Fill.SetBackgroundColor(XLColor.Silver);
+            int tableHeaderRowIndex = (3 + ((subTitle != null && subTitle.Any()) ? subTitle.Count + 1 : 0));
+            sheet.Range(tableHeaderRowIndex, 1, tableHeaderRowIndex, headers.Length).Style.Fill.PatternType = XLFillPatternValues.Solid;
+            sheet.Range(tableHeaderRowIndex, 1, tableHeaderRowIndex, headers.Length).Style.Fill.SetBackgroundColor(XLColor.Silver);
 
-            var etagRange = sheet.Range(TableHeaderRowIndex, 1, TableHeaderRowIndex + (datas?.Length ?? 0), headers.Length);
-            etagRange.Style.Border.TopBorder = XLBorderStyleValues.Thin;
-            etagRange.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
-            etagRange.Style.Border.LeftBorder = XLBorderStyleValues.Thin;
-            etagRange.Style.Border.RightBorder = XLBorderStyleValues.Thin;
-            etagRange.Style.Alignment.WrapText = true;
-            etagRange.Style.Alignment.Vertical = XLAlignmentVerticalValues.Top;
+            var tableRange = sheet.Range(tableHeaderRowIndex, 1, tableHeaderRowIndex + (datas?.Length ?? 0), headers.Length);
+            tableRange.Style.Border.TopBorder = XLBorderStyleValues.Thin;
+            tableRange.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
+            tableRange.Style.Border.LeftBorder = XLBorderStyleValues.Thin;
+            tableRange.Style.Border.RightBorder = XLBorderStyleValues.Thin;
+            tableRange.Style.Alignment.WrapText = true;
+            tableRange.Style.Alignment.Vertical = XLAlignmentVerticalValues.Top;
 
             colIndex = 1;
             foreach (var header in headers)
             {
-                if (header.Width == -1) sheet.Column(colIndex).AdjustToContents(TableHeaderRowIndex, TableHeaderRowIndex + (datas?.Length ?? 0), 10, 100);
+                if (header.Width == -1) sheet.Column(colIndex).AdjustToContents(tableHeaderRowIndex, tableHeaderRowIndex + (datas?.Length ?? 0), 10, 100);
                 colIndex++;
             }
             if (xLWorksheetOperation != null) xLWorksheetOperation(sheet, datas);

@@ -149,13 +149,13 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
                 // Only a body that starts with {"errors" is mined for detail. The text is cut from
                 // offset 11 up to the first closing brace, so only the part before the first '}'
                 // is shown.
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 // A 403 is matched by its reason phrase and replaced with the localized
                 // "no_permission" message. The service's own error text is dropped in that case.
@@ -205,10 +205,10 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
                     throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
@@ -234,13 +234,11 @@ namespace RalreVel.Core.Request
             {
                 // The exception is rebuilt from the body with the same settings and thrown to the
                 // caller as is.
-                var vex = JsonConvert.DeserializeObject<ValidatedException>(responseJson, _jsonSettings);
-                throw vex;
+                throw JsonConvert.DeserializeObject<ValidatedException>(responseJson, _jsonSettings);
             }
             else if (responseJson.StartsWith("{\"SourceCode\":\"RalreVel.Core.ServiceErrorException"))
             {
-                var sex = JsonConvert.DeserializeObject<ServiceErrorException>(responseJson, _jsonSettings);
-                throw sex;
+                throw JsonConvert.DeserializeObject<ServiceErrorException>(responseJson, _jsonSettings);
             }
         }
 
@@ -267,10 +265,10 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
                     throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
@@ -297,10 +295,10 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
                     throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
@@ -325,10 +323,10 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
                     throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
@@ -361,10 +359,10 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
                     throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
@@ -426,10 +424,10 @@ namespace RalreVel.Core.Request
 
                 if (!response.IsSuccessStatusCode)
                 {
-                    String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     String? errors = String.Empty;
-                    if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                        errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                    if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                        errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                     if (response.ReasonPhrase == "Forbidden")
                         throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
@@ -464,10 +462,10 @@ namespace RalreVel.Core.Request
 
             if (!response.IsSuccessStatusCode)
             {
-                String responseContext = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                String responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 String? errors = String.Empty;
-                if (responseContext != null && responseContext.StartsWith("{\"errors\""))
-                    errors = responseContext.Substring(11, responseContext.IndexOf("}") - 11);
+                if (responseContent != null && responseContent.StartsWith("{\"errors\""))
+                    errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
                     throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");

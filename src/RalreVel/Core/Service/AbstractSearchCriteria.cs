@@ -1,6 +1,5 @@
 namespace RalreVel.Core.Service
 {
-    using QuotedList = System.QuotedString;
 	using System;
 	using System.Collections.Generic;
     using System.Linq;
@@ -108,15 +107,15 @@ namespace RalreVel.Core.Service
 
                     if (filter.Values != null && filter.Values.Length > 0)
                     {
-                        theValue = QuotedList.ToDelimiteredList(filter.Values);
+                        theValue = QuotedString.ToDelimiteredList(filter.Values);
                         if (mappings != null && mappings.Count() > 0)
                         {
-                            List<string> xx = new List<string>();
-                            foreach (var yy in filter.Values)
+                            List<string> mappedValues = new List<string>();
+                            foreach (var value in filter.Values)
                             {
-                                xx.Add(mappings.TryGetValue(header.BindingName, out var mapping) && mapping.TryGetValue(yy, out var text) ? text.ToString() : yy);
+                                mappedValues.Add(mappings.TryGetValue(header.BindingName, out var mapping) && mapping.TryGetValue(value, out var text) ? text.ToString() : value);
                             }
-                            theValue = QuotedList.ToDelimiteredList(xx.ToArray());
+                            theValue = QuotedString.ToDelimiteredList(mappedValues.ToArray());
                         }
                     }
 

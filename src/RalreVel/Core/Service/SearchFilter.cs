@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using QuotedList = System.QuotedString;
 
 namespace RalreVel.Core.Service
 {

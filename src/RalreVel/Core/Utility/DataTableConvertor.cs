@@ -26,13 +26,13 @@ namespace RalreVel.Core.Utility
                 return temp;
             }
 
-            IEnumerable<PropertyInfo> propertys = typeof(T).GetProperties().Where(u => u.CanWrite);
-            temp = ConvertToEntity<T>(dt, propertys);
+            IEnumerable<PropertyInfo> properties = typeof(T).GetProperties().Where(u => u.CanWrite);
+            temp = ConvertToEntity<T>(dt, properties);
 
             return temp;
         }
 
-        private static List<T> ConvertToEntity<T>(DataTable dt, IEnumerable<PropertyInfo> propertys) where T : new()
+        private static List<T> ConvertToEntity<T>(DataTable dt, IEnumerable<PropertyInfo> properties) where T : new()
         {
             var temp = new List<T>();
 
@@ -42,16 +42,16 @@ namespace RalreVel.Core.Utility
                     continue;
 
                 T item = new T();
-                foreach (PropertyInfo pro in propertys)
+                foreach (PropertyInfo property in properties)
                 {
-                    string key = pro.Name;
+                    string key = property.Name;
                     if (!dt.Columns.Contains(key))
                         continue;
 
                     object value = row[key];
                     if (value != DBNull.Value)
                     {
-                        pro.SetValue(item, value);
+                        property.SetValue(item, value);
                     }
                 }
                 temp.Add(item);

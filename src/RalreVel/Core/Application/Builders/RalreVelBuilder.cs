@@ -35,19 +35,18 @@ public class RalreVelBuilder
         var baseType = typeof(RalreVelPack);
         var referenceAssemblies = GetAssemblies();
 
-        var finded = from assembly in referenceAssemblies
+        var packTypes = from assembly in referenceAssemblies
                      from type in assembly.DefinedTypes
                      select type.AsType() into type
                      where type != baseType && baseType.IsAssignableFrom(type)
                      where type.IsClass
-                     let vattr = type.GetCustomAttribute<PackLevelAttribute>()?.Level
-                     orderby vattr
+                     let level = type.GetCustomAttribute<PackLevelAttribute>()?.Level
+                     orderby level
                      select type;
-        var fList = finded.ToList();
-        foreach (var implementType in fList)
+        foreach (var implementType in packTypes.ToList())
         {
-            var selected = Services.Any(m => m.ServiceType == baseType && m.ImplementationType == implementType);
-            if (selected)
+            var registered = Services.Any(m => m.ServiceType == baseType && m.ImplementationType == implementType);
+            if (registered)
                 continue;
 
             var pack = (Activator.CreateInstance(implementType) as RalreVelPack)!;

@@ -22,11 +22,11 @@ public class AuthorizationPack : RalreVelPack
 
     public override IServiceCollection AddServices(IServiceCollection services, RalreVelBuilder builder)
     {
-        var section = builder.RalreVelOptions;
+        var ralreVelOptions = builder.RalreVelOptions;
 
 
         // Without a Jwt section no authentication, policy or JwtGenerate is registered at all.
-        if (section.Jwt == null)
+        if (ralreVelOptions.Jwt == null)
         {
             return services;
         }
@@ -34,7 +34,7 @@ public class AuthorizationPack : RalreVelPack
 
         // This credential is built but not used below.
         var _signingCredentials = new SigningCredentials(
-                new SymmetricSecurityKey(Encoding.ASCII.GetBytes(section.Jwt.Secret)), SecurityAlgorithms.HmacSha256);
+                new SymmetricSecurityKey(Encoding.ASCII.GetBytes(ralreVelOptions.Jwt.Secret)), SecurityAlgorithms.HmacSha256);
         var permissionRequirement = new PermissionRequirement();
 
         services.AddAuthentication(x =>
@@ -51,9 +51,9 @@ public class AuthorizationPack : RalreVelPack
             {
                 ClockSkew = TimeSpan.Zero, //默认容差是5分钟
                 ValidateIssuerSigningKey = true, // 是否验证SecurityKey
-                IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(section.Jwt.Secret)), // SecurityKey
-                ValidIssuer = section.Jwt.Issuer, //从配置文件中取
-                ValidAudience = section.Jwt.Audience,//从配置文件中取
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(ralreVelOptions.Jwt.Secret)), // SecurityKey
+                ValidIssuer = ralreVelOptions.Jwt.Issuer, //从配置文件中取
+                ValidAudience = ralreVelOptions.Jwt.Audience,//从配置文件中取
                 ValidateIssuer = true,
                 ValidateAudience = true,
                 ValidateLifetime = true,
@@ -64,7 +64,7 @@ public class AuthorizationPack : RalreVelPack
 
             // With this on, every MVC action needs an authenticated user unless it opts out with
             // AllowAnonymous.
-            if (section.EnableGlobalAuthorize)
+            if (ralreVelOptions.EnableGlobalAuthorize)
             {
                 services.Configure<MvcOptions>(options =>
                 {
@@ -98,7 +98,7 @@ public class AuthorizationPack : RalreVelPack
             services.AddScoped(type.GetServiceInterface(baseType), type);
         }
 
-        services.AddSingleton(new JwtGenerate(section.Jwt));
+        services.AddSingleton(new JwtGenerate(ralreVelOptions.Jwt));
         return services;
     }
 

@@ -17,30 +17,30 @@ namespace RalreVel.Core.DependencyInjection.EventBuses
         public override IServiceCollection AddServices(IServiceCollection services, RalreVelBuilder builder)
         {
             var baseType = typeof(IEventPublisher);
-            var serviceEventPublisher = RalreVelBuilder.GetAssemblies()
+            var publisherClasses = RalreVelBuilder.GetAssemblies()
                 .SelectMany(a => a.DefinedTypes)
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceEventPublisher)
+            foreach (var serviceClass in publisherClasses)
             {
                 // AddScoped rather than TryAdd, so several publishers on one interface are all
                 // kept. A collection resolve returns them all, while a single resolve returns the
                 // last.
-                services.AddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
+                services.AddScoped(serviceClass.GetServiceInterface(baseType), serviceClass);
             }
 
             baseType = typeof(IEventSubscriber);
-            var serviceEventSubscriber = RalreVelBuilder.GetAssemblies()
+            var subscriberClasses = RalreVelBuilder.GetAssemblies()
                 .SelectMany(a => a.DefinedTypes)
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceEventSubscriber)
+            foreach (var serviceClass in subscriberClasses)
             {
                 // Subscribers sharing an interface are likewise all kept, so resolving them as a
                 // collection returns every subscriber.
-                services.AddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
+                services.AddScoped(serviceClass.GetServiceInterface(baseType), serviceClass);
             }
             return services;
         }

@@ -22,14 +22,14 @@ namespace RalreVel.Core.DependencyInjection.Form
         public override IServiceCollection AddServices(IServiceCollection services, RalreVelBuilder builder)
         {
             Type baseType = typeof(IForm);
-            var serviceForm = RalreVelBuilder.GetAssemblies()
+            var formClasses = RalreVelBuilder.GetAssemblies()
                 .SelectMany(a => a.DefinedTypes)
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.BaseType?.Name!= "AbstractPage" && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceForm)
+            foreach (var serviceClass in formClasses)
             {
-                services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
+                services.TryAddKeyedScoped(serviceClass, serviceClass.Name);
             }
 
             baseType = typeof(IForm);
@@ -38,12 +38,12 @@ namespace RalreVel.Core.DependencyInjection.Form
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.BaseType?.Name == "AbstractPage" && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceClasses)
+            foreach (var serviceClass in serviceClasses)
             {
                 // Pages are keyed under their base type rather than their own type, so callers
                 // resolve AbstractPage with the page's class name. Transient gives a new instance
                 // on each resolve.
-                services.TryAddKeyedTransient(serviceClasses1.BaseType, serviceClasses1.Name, serviceClasses1);
+                services.TryAddKeyedTransient(serviceClass.BaseType, serviceClass.Name, serviceClass);
             }
 
             baseType = typeof(IUserControl);
@@ -52,11 +52,11 @@ namespace RalreVel.Core.DependencyInjection.Form
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceClasses)
+            foreach (var serviceClass in serviceClasses)
             {
                 // Uses the same name keys as forms, but a user control and a form with the same
                 // name can coexist because their service types differ.
-                services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
+                services.TryAddKeyedScoped(serviceClass, serviceClass.Name);
             }
 
             // Scoped, so the static fields are refilled every time a scope resolves it; that async

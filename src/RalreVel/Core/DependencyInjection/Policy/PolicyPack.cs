@@ -31,11 +31,11 @@ namespace RalreVel.Core.DependencyInjection.Policy
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && baseType.IsAssignableFrom(type))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceClasses)
+            foreach (var serviceClass in serviceClasses)
             {
                 // Resolved by class name, e.g. the key "SomePolicy" with the service type
                 // SomePolicy.
-                services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
+                services.TryAddKeyedScoped(serviceClass, serviceClass.Name);
             }
             return services;
         }

@@ -27,7 +27,8 @@ namespace RalreVel.Core.DependencyInjection.Request
         bool Assert(Func<string, bool> action, string permissionName);
         bool Assert(Func<string, string, bool> action, string permissionName, string operate);
         /// <summary>
-        /// This Operate is the enum from RalreVel.Security, not an ASP.NET Core type.
+        /// This Operate is this library's own enum, declared in the Microsoft.AspNetCore.Authorization
+        /// namespace, not an ASP.NET Core type.
         /// </summary>
         bool Assert(Func<string, Microsoft.AspNetCore.Authorization.Operate, bool> action, string permissionName, Microsoft.AspNetCore.Authorization.Operate operate);
         bool AssertDependents(Func<string, string, bool> action, string permissionName, string dependents);

@@ -31,13 +31,13 @@ namespace RalreVel.Core.DependencyInjection.Request
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceClasses)
+            foreach (var serviceClass in serviceClasses)
             {
                 // Keyed by the simple class name, so two classes with the same name in different
                 // namespaces collide and only the first is kept. Each class is also registered
                 // under its own request interface.
-                services.TryAddKeyedScoped(serviceClasses1, serviceClasses1.Name);
-                services.TryAddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
+                services.TryAddKeyedScoped(serviceClass, serviceClass.Name);
+                services.TryAddScoped(serviceClass.GetServiceInterface(baseType), serviceClass);
             }
 
             // TryAdd leaves any IContext registered earlier in place.

@@ -39,11 +39,11 @@ namespace RalreVel.Core.DependencyInjection.Service
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceClasses)
+            foreach (var serviceClass in serviceClasses)
             {
                 // Registered only under the class's own service interface. TryAdd keeps the first
                 // class registered for an interface and ignores later ones.
-                services.TryAddScoped(serviceClasses1.GetServiceInterface(baseType), serviceClasses1);
+                services.TryAddScoped(serviceClass.GetServiceInterface(baseType), serviceClass);
             }
 
             return services;

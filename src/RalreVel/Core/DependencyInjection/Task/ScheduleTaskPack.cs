@@ -27,12 +27,12 @@ namespace RalreVel.Core.DependencyInjection.Task
                 .Select(type => type.AsType())
                 .Where(type => type != baseType && type.HasImplementedRawGeneric(baseType))
                 .Where(x => x.IsClass).ToList();
-            foreach (var serviceClasses1 in serviceClasses)
+            foreach (var serviceClass in serviceClasses)
             {
                 // AddScoped keeps every entry under the single IScheduleTask key, so
                 // IEnumerable<IScheduleTask> yields all tasks, while a single resolve gets the
                 // last one added.
-                services.AddScoped(baseType, serviceClasses1);
+                services.AddScoped(baseType, serviceClass);
             }
 
             return services;
