@@ -50,7 +50,7 @@ namespace Microsoft.Extensions.DependencyInjection
         {
 
             var serviceProvider = services.BuildServiceProvider();
-            var service = serviceProvider.GetService<ApplicationServiceContext>();
+            serviceProvider.GetService<ApplicationServiceContext>();
 
             return serviceProvider;
         }

@@ -6,14 +6,13 @@ using System.Security.Claims;
 
 namespace RalreVel.Core.Authorization;
 
-public class AuthorizationHandler : IAuthorizationHandler, Authorization.IAuthorize
+public class AuthorizationHandler : IAuthorizationHandler, IAuthorize
 {
     public virtual Task HandleAsync(AuthorizationHandlerContext context)
     {
         if (context.HasFailed)
             return Task.CompletedTask;
-        bool isAuthenticated = context.User.Identity.IsAuthenticated;
-        if (isAuthenticated)
+        if (context.User.Identity.IsAuthenticated)
         {
             context.Succeed(context.PendingRequirements.FirstOrDefault());
             return Task.CompletedTask;

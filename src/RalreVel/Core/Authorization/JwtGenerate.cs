@@ -31,7 +31,6 @@ public class JwtGenerate
 
     public string Generate(Dictionary<string, string> claims)
     {
-        var jwtOptions = this.jwtOptions;
         var claimArr = new List<Claim>();
         foreach (var item in claims)
         {

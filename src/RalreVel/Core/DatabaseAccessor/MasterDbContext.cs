@@ -48,7 +48,7 @@ public class MasterDbContext : DbContext
             // else" message; other failures surface the inner message.
             if (ex.Message.Contains("data may have been modified or deleted since entities were loaded."))
             {
-                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage("the_data_has_been_modified"));
+                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage(CoreMessagePolicy.THE_DATA_HAS_BEEN_MODIFIED));
             }
 
             throw new ValidatedException(ex.InnerException?.Message ?? ex.Message);
@@ -69,7 +69,7 @@ public class MasterDbContext : DbContext
         {
             if (ex.Message.Contains("data may have been modified or deleted since entities were loaded."))
             {
-                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage("the_data_has_been_modified"));
+                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage(CoreMessagePolicy.THE_DATA_HAS_BEEN_MODIFIED));
             }
 
             throw new ValidatedException(ex.InnerException?.Message ?? ex.Message);

@@ -63,7 +63,7 @@ public class SecondaryDbContext : DbContext
         {
             if (ex.Message.Contains("data may have been modified or deleted since entities were loaded."))
             {
-                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage("the_data_has_been_modified"));
+                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage(CoreMessagePolicy.THE_DATA_HAS_BEEN_MODIFIED));
             }
             throw new ValidatedException(ex.InnerException?.Message ?? ex.Message);
         }
@@ -83,7 +83,7 @@ public class SecondaryDbContext : DbContext
         {
             if (ex.Message.Contains("data may have been modified or deleted since entities were loaded."))
             {
-                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage("the_data_has_been_modified"));
+                throw new ValidatedException(CoreMessagePolicy.GetInstance(_serviceProvider).ComposeMessage(CoreMessagePolicy.THE_DATA_HAS_BEEN_MODIFIED));
             }
             throw new ValidatedException(ex.InnerException?.Message ?? ex.Message);
         }
@@ -187,7 +187,7 @@ public class SecondaryDbContext : DbContext
                 // ToDictionary throws if two properties resolve to the same column name.
                 var columnProperties = entry.Properties.ToDictionary(
                     p => p.Metadata.GetColumnName() ?? p.Metadata.Name,
-                    p => (object)p.CurrentValue
+                    p => p.CurrentValue
                 );
 
                 var columns = string.Join(", ", columnProperties.Keys);

@@ -22,7 +22,7 @@ public class UnitOfWork : IUnitOfWork, IDisposable
     private DbContext _dbContext;
     private readonly List<DbContext> _dbContexts = new();
 
-    public UnitOfWork([FromKeyedServices("MasterDbContext")] DbContext context)
+    public UnitOfWork([FromKeyedServices(MasterDbContext.MASTER_DB_CONTEXT)] DbContext context)
     {
         _dbContext = context;
         _dbContexts.Add(_dbContext);

@@ -45,7 +45,6 @@ namespace RalreVel.Core.Policy
 
         public static string GetClaimValue(IHttpContextAccessor httpContextAccessor, string claimType)
         {
-            string claimValue = string.Empty;
             string token = GetJwtBearerToken(httpContextAccessor.HttpContext);
             return GetClaimValue(token, claimType);
         }

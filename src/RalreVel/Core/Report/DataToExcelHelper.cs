@@ -1,6 +1,7 @@
 using ClosedXML.Excel;
 using RalreVel.Core.DatabaseAccessor.Entity;
 using RalreVel.Core.Extensions;
+using RalreVel.Core.Policy;
 using RalreVel.Core.Service;
 using Microsoft.AspNetCore.Mvc;
 using System;
@@ -48,19 +49,18 @@ namespace RalreVel.Core.Report
             string format = null;
             foreach (var pi in pis)
             {
-                var n = pi.GetType();
                 format = string.Empty;
-                if (n is DateTime || pi.PropertyType.FullName.ToLower().Contains("datetime"))
+                if (pi.PropertyType.FullName.ToLower().Contains("datetime"))
                 {
-                    format = "yyyy-MM-dd HH:mm:ss";
+                    format = TemplateHeader.DateTimeFormat1;
                 }
-                else if (n is int || pi.PropertyType.FullName.ToLower().Contains("int"))
+                else if (pi.PropertyType.FullName.ToLower().Contains("int"))
                 {
-                    format = "#,##0;(#,##0)";
+                    format = TemplateHeader.IntFormat1;
                 }
-                else if (n is decimal || pi.PropertyType.FullName.ToLower().Contains("decimal"))
+                else if (pi.PropertyType.FullName.ToLower().Contains("decimal"))
                 {
-                    format = "#,##0.00;(#,##0.00)";
+                    format = TemplateHeader.DecimalFormat1;
                 }
 
                 //列屬性(忽略不需要的欄位)
@@ -72,7 +72,7 @@ namespace RalreVel.Core.Report
                     DisplayName = displayName,
                     BindingName = pi.Name,
                     Format = format,
-                    Width = -1,
+                    Width = TemplateHeader.WidthAutoFit,
                 });
             }
 
@@ -145,7 +145,7 @@ namespace RalreVel.Core.Report
             var file = Path.Combine(dayDirectory, worksheetName?.Replace(" ", "") + DateTime.Now.ToString("yyyyMMddHHmmssffff") + ".xlsx");
             if (service != null)
             {
-                file = Path.Combine(service.Configuration["FileServiceSettings:ExcelOutputDirectory"], DateTime.Now.ToString("yyyyMMdd") ?? "", typeof(T).Name + DateTime.Now.ToString("yyyyMMddHHmmssffff") + ".xlsx");
+                file = Path.Combine(service.Configuration[AppsettingsPolicy.ExcelOutputDirectory], DateTime.Now.ToString("yyyyMMdd"), typeof(T).Name + DateTime.Now.ToString("yyyyMMddHHmmssffff") + ".xlsx");
             }
 
             using (var excel = new XLWorkbook())
@@ -236,16 +236,16 @@ namespace RalreVel.Core.Report
                                 {//複雜的轉換
                                     rowData[colIndex] = dataValueOperation(header.DataValueFormatName, value);
                                 }
-                                else if (value is DateTime)
+                                else if (value is DateTime date)
                                 {//日期
                                     if (value == DBNull.Value) rowData[colIndex] = null;
-                                    else if (((DateTime)value).Year > 1900) rowData[colIndex] = (DateTime)value;
+                                    else if (date.Year > 1900) rowData[colIndex] = date;
                                 }
-                                else if (value is System.Data.SqlTypes.SqlDateTime)
+                                else if (value is System.Data.SqlTypes.SqlDateTime sqlDateTime)
                                 {//日期
-                                    if (!((System.Data.SqlTypes.SqlDateTime)value).IsNull)
+                                    if (!sqlDateTime.IsNull)
                                     {
-                                        if (((System.Data.SqlTypes.SqlDateTime)value).Value.Year > 1900) rowData[colIndex] = ((System.Data.SqlTypes.SqlDateTime)value).Value;
+                                        if (sqlDateTime.Value.Year > 1900) rowData[colIndex] = sqlDateTime.Value;
                                     }
                                     else
                                     {
@@ -304,7 +304,7 @@ namespace RalreVel.Core.Report
             colIndex = 1;
             foreach (var header in headers)
             {
-                if (header.Width == -1) sheet.Column(colIndex).AdjustToContents(tableHeaderRowIndex, tableHeaderRowIndex + (datas?.Length ?? 0), 10, 100);
+                if (header.Width == TemplateHeader.WidthAutoFit) sheet.Column(colIndex).AdjustToContents(tableHeaderRowIndex, tableHeaderRowIndex + (datas?.Length ?? 0), 10, 100);
                 colIndex++;
             }
             if (xLWorksheetOperation != null) xLWorksheetOperation(sheet, datas);

@@ -160,7 +160,7 @@ namespace RalreVel.Core.Request
                 // A 403 is matched by its reason phrase and replaced with the localized
                 // "no_permission" message. The service's own error text is dropped in that case.
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }
@@ -211,7 +211,7 @@ namespace RalreVel.Core.Request
                     errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }
@@ -271,7 +271,7 @@ namespace RalreVel.Core.Request
                     errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }
@@ -301,7 +301,7 @@ namespace RalreVel.Core.Request
                     errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }
@@ -329,7 +329,7 @@ namespace RalreVel.Core.Request
                     errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }
@@ -365,7 +365,7 @@ namespace RalreVel.Core.Request
                     errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }
@@ -430,7 +430,7 @@ namespace RalreVel.Core.Request
                         errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                     if (response.ReasonPhrase == "Forbidden")
-                        throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                        throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                     else
                         throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
                 }
@@ -468,7 +468,7 @@ namespace RalreVel.Core.Request
                     errors = responseContent.Substring(11, responseContent.IndexOf("}") - 11);
 
                 if (response.ReasonPhrase == "Forbidden")
-                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage("no_permission")}");
+                    throw new Exception($"{CoreMessagePolicy.GetInstance(provider).ComposeMessage(CoreMessagePolicy.NO_PERMISSION)}");
                 else
                     throw new Exception($"{response.ReasonPhrase}{(String.IsNullOrEmpty(errors) ? "" : "\r\n" + errors)}");
             }

@@ -75,7 +75,7 @@ namespace RalreVel.Core.Service
                         DisplayName = col.title,
                         BindingName = col.dataIndex,
                         Format = col.format,
-                        Width = -1
+                        Width = TemplateHeader.WidthAutoFit
 
                     });
                 }
@@ -136,7 +136,7 @@ namespace RalreVel.Core.Service
     {
         public TemplateHeader()
         {
-            Width = -1;
+            Width = WidthAutoFit;
         }
         public const string DateFormat1 = "yyyy-MM-dd";
         public const string DateTimeFormat1 = "yyyy-MM-dd HH:mm:ss";

@@ -354,8 +354,7 @@ namespace RalreVel.Core.Service
 
         public static string QuoteNumber(string? s)
         {
-            var v = 0m;
-            if (!decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+            if (!decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 return "0";
             return s;
         }

@@ -11,7 +11,7 @@ namespace RalreVel.Core.Application.Packs;
 [PackLevel(0)]
 public class RalreVelCorePack : RalreVelPack
 {
-    public override Core.Application.Packs.PackLevel Level => Core.Application.Packs.PackLevel.Core;
+    public override PackLevel Level => PackLevel.Core;
 
     public override IServiceCollection AddServices(IServiceCollection services, RalreVelBuilder builder)
     {

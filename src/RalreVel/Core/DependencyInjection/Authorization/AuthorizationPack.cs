@@ -4,6 +4,7 @@ using RalreVel.Core.Application.Builders;
 using RalreVel.Core.Application.Packs;
 using RalreVel.Core.Authorization;
 using RalreVel.Core.Extensions;
+using RalreVel.Core.Policy;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -78,7 +79,7 @@ public class AuthorizationPack : RalreVelPack
         {
             // Endpoints opt in with the "PERMISSION" policy name; the shared requirement instance
             // is evaluated by the registered handlers.
-            options.AddPolicy("PERMISSION", policy => policy.Requirements.Add(permissionRequirement));
+            options.AddPolicy(AuthorizePolicy.PERMISSION, policy => policy.Requirements.Add(permissionRequirement));
         });
 
 

@@ -52,8 +52,8 @@ public class EntityFrameworkPack : RalreVelPack
 
         // Keyed registrations let callers resolve either context as a plain DbContext by name; the
         // keys must match the option names read below.
-        services.TryAddKeyedScoped<DbContext, SecondaryDbContext>("SecondaryDbContext");
-        services.TryAddKeyedScoped<DbContext, MasterDbContext>("MasterDbContext");
+        services.TryAddKeyedScoped<DbContext, SecondaryDbContext>(SecondaryDbContext.SECONDARY_DB_CONTEXT);
+        services.TryAddKeyedScoped<DbContext, MasterDbContext>(MasterDbContext.MASTER_DB_CONTEXT);
 
         // The options lambda runs per scope, so the configured connection string is read when each
         // context is built, not once at startup.
@@ -77,8 +77,8 @@ public class EntityFrameworkPack : RalreVelPack
 
         services.AddDbContext<SecondaryDbContext>(opts =>
         {
-            var connectionString = builder.RalreVelOptions.GetDbContextOptions("SecondaryDbContext").ConnectionString;
-            var dbOptions = builder.RalreVelOptions.GetDbContextOptions("SecondaryDbContext");
+            var connectionString = builder.RalreVelOptions.GetDbContextOptions(SecondaryDbContext.SECONDARY_DB_CONTEXT).ConnectionString;
+            var dbOptions = builder.RalreVelOptions.GetDbContextOptions(SecondaryDbContext.SECONDARY_DB_CONTEXT);
 
             if (dbOptions.DatabaseType == DatabaseType.MySql)
             {

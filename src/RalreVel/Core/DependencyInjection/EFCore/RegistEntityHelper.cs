@@ -57,11 +57,9 @@ public class RegistEntityHelper
                         .ToList();
         }
 
-        NotMappedAttribute ca = null;
         foreach (var type in list)
         {
-            ca = type.GetCustomAttribute<NotMappedAttribute>();
-            if (ca != null)
+            if (type.GetCustomAttribute<NotMappedAttribute>() != null)
                 continue;
 
             // Skipping types already in the model lets several registrars share one assembly

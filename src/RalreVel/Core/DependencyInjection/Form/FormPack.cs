@@ -32,7 +32,6 @@ namespace RalreVel.Core.DependencyInjection.Form
                 services.TryAddKeyedScoped(serviceClass, serviceClass.Name);
             }
 
-            baseType = typeof(IForm);
             var serviceClasses = RalreVelBuilder.GetAssemblies()
                 .SelectMany(a => a.DefinedTypes)
                 .Select(type => type.AsType())
