@@ -31,26 +31,26 @@ public class JwtGenerate
 
     public string Generate(Dictionary<string, string> claims)
     {
-        var claimArr = new List<Claim>();
+        var claimList = new List<Claim>();
         foreach (var item in claims)
         {
-            claimArr.Add(new Claim(item.Key, item.Value));
+            claimList.Add(new Claim(item.Key, item.Value));
         }
 
         var key = new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(jwtOptions.Secret));
         var creds = new SigningCredentials(key, SecurityAlgorithms.HmacSha256);
 
         var tokenHandler = new JwtSecurityTokenHandler();
-        var securityToken = new SecurityTokenDescriptor
+        var tokenDescriptor = new SecurityTokenDescriptor
         {
-            Subject = new ClaimsIdentity(claimArr, JwtBearerDefaults.AuthenticationScheme, "UserId", "Role"),
+            Subject = new ClaimsIdentity(claimList, JwtBearerDefaults.AuthenticationScheme, "UserId", "Role"),
             Expires = DateTime.UtcNow.AddMinutes(jwtOptions.AccessExpireMins),
             NotBefore = DateTime.UtcNow,
             Audience = jwtOptions.Audience,
             Issuer = jwtOptions.Issuer,
             SigningCredentials = creds,
         };
-        var tokenData = tokenHandler.CreateToken(securityToken);
-        return tokenHandler.WriteToken(tokenData);
+        var token = tokenHandler.CreateToken(tokenDescriptor);
+        return tokenHandler.WriteToken(token);
     }
 }

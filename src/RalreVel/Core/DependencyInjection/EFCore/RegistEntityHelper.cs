@@ -40,8 +40,8 @@ public class RegistEntityHelper
     /// </summary>
     public static void AddMasterEntityType(ModelBuilder builder, string _assemblyName, Type eType)
     {
-        Type dType = typeof(IEntity<>);//泛型
-        Type sType = typeof(ISecondary);
+        Type entityType = typeof(IEntity<>);//泛型
+        Type secondaryType = typeof(ISecondary);
 
         var list = Assembly.Load(new AssemblyName(_assemblyName)).GetTypes()
                     .Where(type => !string.IsNullOrWhiteSpace(type.Namespace))
@@ -51,9 +51,9 @@ public class RegistEntityHelper
                     .ToList();
         // Only the IEntity<> pass drops ISecondary types, keeping secondary entities out of the
         // master model.
-        if (eType == dType)
+        if (eType == entityType)
         {
-            list = list.Where(type => !type.HasImplementedRawGeneric(sType))
+            list = list.Where(type => !type.HasImplementedRawGeneric(secondaryType))
                         .ToList();
         }
 
